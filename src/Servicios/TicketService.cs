@@ -300,7 +300,7 @@ public static class TicketService
             int indiceLinea = 0;
 
             // Rollo de 58 mm cuando el ancho es de 32 columnas o menos; en otro caso, 80 mm.
-            int anchoCaracteres = anchoCaracteresConfig > 0 ? anchoCaracteresConfig : (AppConfig.Load(includeSecrets: false).AnchoTicketCaracteres > 0 ? AppConfig.Load(includeSecrets: false).AnchoTicketCaracteres : 32);
+            int anchoCaracteres = anchoCaracteresConfig > 0 ? anchoCaracteresConfig : (AppConfig.Load(forzarLectura: false).AnchoTicketCaracteres > 0 ? AppConfig.Load(forzarLectura: false).AnchoTicketCaracteres : 32);
             bool esRollo58mm = anchoCaracteres <= 32;
             int anchoPapelHundredths = esRollo58mm ? 228 : 315;
             float anchoImprimibleObjetivo = esRollo58mm ? 188f : 283f;
