@@ -11,7 +11,7 @@ using System.Windows.Threading;
 using Punto_de_Venta.Datos;
 using Punto_de_Venta.Servicios;
 using Punto_de_Venta.Vistas;
-using QuestPDF.Infrastructure;
+using LicenseType = QuestPDF.Infrastructure.LicenseType;
 using Velopack;
 
 namespace Punto_de_Venta

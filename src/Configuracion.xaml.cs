@@ -10,6 +10,7 @@ using System.Windows.Media;
 using System.Drawing.Printing;
 using Microsoft.Win32;
 using Punto_de_Venta.Servicios;
+using Punto_de_Venta.Vistas;
 
 namespace Punto_de_Venta
 {
@@ -612,21 +613,21 @@ namespace Punto_de_Venta
                     puertoBase,
                     baudRateBase,
                     protocoloBase,
-                    serialDataBits: serialDataBits,
-                    serialParity: serialParity,
-                    serialStopBits: serialStopBits);
+                    dataBitsOverride: serialDataBits,
+                    parityOverride: serialParity,
+                    stopBitsOverride: serialStopBits);
 
-                if (resultado.ok)
+                if (resultado.Success)
                 {
-                    ScaleTestResultText.Text = $"✅ Lectura exitosa: {resultado.pesoKg:0.000} kg";
+                    ScaleTestResultText.Text = $"✅ Lectura exitosa: {resultado.Peso:0.000} kg";
                     ScaleTestResultText.Foreground = (Brush)FindResource("SystemGreen");
-                    ToastNotification.Show($"Bascula conectada: {resultado.pesoKg:0.000} kg", ToastType.Success);
+                    ToastNotification.Show($"Bascula conectada: {resultado.Peso:0.000} kg", ToastType.Success);
                 }
                 else
                 {
-                    ScaleTestResultText.Text = $"❌ Fallo: {resultado.mensaje}";
+                    ScaleTestResultText.Text = $"❌ Fallo: {resultado.ErrorMessage}";
                     ScaleTestResultText.Foreground = new SolidColorBrush(Color.FromRgb(255, 59, 48)); // SystemRed
-                    ToastNotification.Show($"Error en bascula: {resultado.mensaje}", ToastType.Error);
+                    ToastNotification.Show($"Error en bascula: {resultado.ErrorMessage}", ToastType.Error);
                 }
             }
             catch (Exception ex)

@@ -54,8 +54,8 @@ namespace Punto_de_Venta
                 {
                     foreach (var parsedItem in ParseLegacySummary(sale.ProductosResumen))
                     {
-                        string productName = parsedItem.name;
-                        int quantity = parsedItem.quantity;
+                        string productName = parsedItem.Producto;
+                        int quantity = parsedItem.Cantidad;
 
                         Producto exactProduct = _catalog.FirstOrDefault(c => string.Equals(c.Nombre, productName, StringComparison.OrdinalIgnoreCase));
                         string categoryName = exactProduct?.Categoria ?? "General";
@@ -231,8 +231,8 @@ namespace Punto_de_Venta
                 {
                     foreach (var parsedItem in ParseLegacySummary(sale.ProductosResumen))
                     {
-                        string productName = parsedItem.name;
-                        int quantity = parsedItem.quantity;
+                        string productName = parsedItem.Producto;
+                        int quantity = parsedItem.Cantidad;
                         totals[productName] = totals.GetValueOrDefault(productName) + quantity;
                     }
                 }
@@ -292,8 +292,8 @@ namespace Punto_de_Venta
                 {
                     foreach (var parsedItem in ParseLegacySummary(v.ProductosResumen))
                     {
-                        string name = parsedItem.name;
-                        int qty = parsedItem.quantity;
+                        string name = parsedItem.Producto;
+                        int qty = parsedItem.Cantidad;
                         var product = _catalog.FirstOrDefault(c => string.Equals(c.Nombre, name, StringComparison.OrdinalIgnoreCase));
                         decimal price = product?.Precio ?? 0m;
                         productRevenues[name] = productRevenues.GetValueOrDefault(name) + (price * qty);
@@ -354,8 +354,8 @@ namespace Punto_de_Venta
                 {
                     foreach (var parsedItem in ParseLegacySummary(sale.ProductosResumen))
                     {
-                        string n = parsedItem.name;
-                        int c = parsedItem.quantity;
+                        string n = parsedItem.Producto;
+                        int c = parsedItem.Cantidad;
                         productQuantities[n] = productQuantities.GetValueOrDefault(n) + c;
                     }
                 }

@@ -64,7 +64,7 @@ namespace Punto_de_Venta
                         // Legacy sales carry only a text summary with no prices, so they add
                         // quantity but never revenue. A product sold only this way keeps Total 0
                         // and ranks below any product with revenue.
-                        var c = dT.GetValueOrDefault(i.Name); dT[i.Name] = (c.Cant + i.Qty, c.Total);
+                        var c = dT.GetValueOrDefault(i.Producto); dT[i.Producto] = (c.Cant + i.Cantidad, c.Total);
                     }
                 }
             }

@@ -18,6 +18,7 @@ using System.Diagnostics;
 using Punto_de_Venta.Datos;
 using Punto_de_Venta.Modelos;
 using Punto_de_Venta.Servicios;
+using Punto_de_Venta.Vistas;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
@@ -1643,7 +1644,7 @@ namespace Punto_de_Venta
                 DateTime hoy = DateTime.Today;
                 DateTime inicioSemana = hoy.AddDays(-6);
 
-                var List = VentaDB.LoadPorRangoFechas(inicioSemana, hoy, 5000, incluirDetalles: false)
+                var List = VentaDB.LoadPorRangoFechas(inicioSemana, hoy, 5000, incluirAbiertas: true)
                                   .Where(sale =>
                 {
                     DateTime d = sale.FechaHora.Date;

@@ -149,7 +149,7 @@ namespace Punto_de_Venta
                 // Movements load before sales because the abono rows are built from them.
                 CargarMovimientosCaja(turnoActivoId);
                 
-                var loadedSales = Punto_de_Venta.Datos.VentaDB.LoadPorRangoFechas(_filtroInicio, _filtroFin, 5000, incluirDetalles: true);
+                var loadedSales = Punto_de_Venta.Datos.VentaDB.LoadPorRangoFechas(_filtroInicio, _filtroFin, 5000, incluirAbiertas: true);
 
                 // Synthetic abono rows get folios above the highest loaded Id, so they never
                 // collide with a real folio in this list. For example, if the max loaded Id is
@@ -892,7 +892,7 @@ namespace Punto_de_Venta
             
             // Sales are loaded from the shift's opening day through midnight at the start of
             // tomorrow, capped at 5000 rows.
-            var ventasAjustadas = Punto_de_Venta.Datos.VentaDB.LoadPorRangoFechas(turnoActivo.FechaHora.Date, DateTime.Today.AddDays(1), 5000, incluirDetalles: true);
+            var ventasAjustadas = Punto_de_Venta.Datos.VentaDB.LoadPorRangoFechas(turnoActivo.FechaHora.Date, DateTime.Today.AddDays(1), 5000, incluirAbiertas: true);
             // Only open sales that are unassigned (null or non-positive CorteCajaId) or that
             // belong to this shift count toward the close.
             var turnoActual = ventasAjustadas.Where(s => 
@@ -901,7 +901,7 @@ namespace Punto_de_Venta
             ).ToList();
 
             var totales = TurnoCajaManager.CalcularTotalesVentasTurno(turnoActual);
-            decimal ventasEfectivo = totales.EfectivoNeto;
+            decimal ventasEfectivo = totales.Efectivo;
             decimal ventasTarjeta = totales.Tarjeta;
             decimal ventasTransferencia = totales.Transferencia;
 

@@ -122,7 +122,7 @@ namespace Punto_de_Venta.Servicios
             Producto prodPrincipal,
             bool esActualizacion)
         {
-            if (tipo == TipoPromocion.Mayoreo || tipo == TipoPromocion.Descuento)
+            if (tipo == TipoPromocion.Mayoreo || tipo == TipoPromocion.Volumen)
             {
                 // On create the quantity defaults to 3; on update the stored quantity is kept
                 // unless one is sent.
@@ -140,7 +140,7 @@ namespace Punto_de_Venta.Servicios
                 if (precio <= 0m)
                     return (false, "El precio especial debe ser mayor a $0.00.");
                 // Only Mayoreo compares against the normal price. For example, with a normal price
-                // of 20.00, a special price of 20.00 is refused. Descuento only needs a price
+                // of 20.00, a special price of 20.00 is refused. Volumen only needs a price
                 // above zero.
                 if (tipo == TipoPromocion.Mayoreo && precio >= prodPrincipal.Precio)
                     return (false, $"En Mayoreo el precio especial unitario ({precio:C2}) debe ser menor al precio normal ({prodPrincipal.Precio:C2}).");
@@ -191,7 +191,7 @@ namespace Punto_de_Venta.Servicios
                 return (true, null);
             }
 
-            // Any type other than Mayoreo, Descuento or Combo is handled here as a discount on the
+            // Any type other than Mayoreo, Volumen or Combo is handled here as a discount on the
             // second unit.
             decimal descuentoPct;
             if (TienePropiedad(args, "porcentajeDescuento"))

@@ -18,7 +18,7 @@ namespace Punto_de_Venta.Servicios
         /// user accepts. Rejections come back as exito = false with a user-facing message rather
         /// than as exceptions.
         /// </summary>
-        public static async Task<object?> EjecutarAsync(string nombre, JsonElement args, Window owner)
+        public static async Task<object?> EjecutarHerramientaAsync(string nombre, JsonElement args, Window owner)
         {
             switch (nombre)
             {

@@ -146,7 +146,7 @@ public static class BasculaService
     /// </summary>
     public static async Task<(bool Success, decimal Peso, string ErrorMessage)> ProbarConexionAsync(
         string puerto,
-        int baudRate,
+        int baudRate = 0,
         string? protocolo = null,
         CancellationToken cancellationToken = default,
         int? dataBitsOverride = null,

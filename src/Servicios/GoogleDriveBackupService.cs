@@ -11,6 +11,7 @@ using Punto_de_Venta.Datos;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using File = System.IO.File;
 using System.IO.Compression;
 using System.Linq;
 using System.Reflection;

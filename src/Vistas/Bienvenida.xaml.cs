@@ -29,7 +29,7 @@ namespace Punto_de_Venta.Vistas
                 Icon = System.Windows.Media.Imaging.BitmapFrame.Create(new Uri("pack://application:,,,/Imagenes/GARVIVEX_icono.ico"));
             }
             catch { }
-            var config = AppConfig.Load(createIfMissing: false);
+            var config = AppConfig.Load(forzarLectura: false);
             Punto_de_Venta.Servicios.IdiomaService.AplicarIdioma(config.Idioma);
 
             // Both lists must be filled before AplicarTextosDinamicos, which rewrites item 0 of
@@ -102,7 +102,7 @@ namespace Punto_de_Venta.Vistas
             }
 
             Punto_de_Venta.Servicios.IdiomaService.AplicarIdioma(codigo);
-            var config = AppConfig.Load(createIfMissing: false);
+            var config = AppConfig.Load(forzarLectura: false);
             config.Idioma = Punto_de_Venta.Servicios.IdiomaService.IdiomaActual;
             // The file is written only if it already exists, so changing language on first run
             // creates no file. The choice lives in IdiomaActual until Finalizar or Omitir saves
@@ -200,7 +200,7 @@ namespace Punto_de_Venta.Vistas
                 app.SetDarkMode(isDark);
                 BtnThemeToggle.Content = isDark ? "☀️" : "🌙";
 
-                AppConfig config = AppConfig.Load(createIfMissing: false);
+                AppConfig config = AppConfig.Load(forzarLectura: false);
                 config.ModoOscuro = isDark;
                 config.Save();
             }
@@ -432,7 +432,7 @@ namespace Punto_de_Venta.Vistas
             }
 
             // Guardamos configuraciones en AppConfig
-            var config = AppConfig.Load(createIfMissing: false);
+            var config = AppConfig.Load(forzarLectura: false);
             config.Idioma = Punto_de_Venta.Servicios.IdiomaService.IdiomaActual;
             config.NombreNegocio = TxtNombreNegocio.Text.Trim();
 
@@ -548,7 +548,7 @@ namespace Punto_de_Venta.Vistas
             VideoIntro.Stop();
 
             // Asegurar que AppConfig tenga un guardado mínimo válido
-            var config = AppConfig.Load(createIfMissing: false);
+            var config = AppConfig.Load(forzarLectura: false);
             config.Idioma = Punto_de_Venta.Servicios.IdiomaService.IdiomaActual;
             if (string.IsNullOrWhiteSpace(config.NombreNegocio))
             {
@@ -792,7 +792,7 @@ namespace Punto_de_Venta.Vistas
                         Punto_de_Venta.Datos.DatabaseHelper.InicializarBaseDeDatos();
                         Punto_de_Venta.Datos.DatabaseHelper.ActualizarEsquemaVentas();
 
-                        var configExistente = AppConfig.Load(createIfMissing: false);
+                        var configExistente = AppConfig.Load(forzarLectura: false);
                         if (string.IsNullOrWhiteSpace(configExistente.NombreNegocio))
                         {
                             configExistente.NombreNegocio = "Mi Tienda";

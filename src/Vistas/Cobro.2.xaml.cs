@@ -477,7 +477,7 @@ namespace Punto_de_Venta.Vistas
             }
             else if (product.ContarComoUnaPieza)
             {
-                var modal = new Vistas.CantidadModal(product.Nombre);
+                var modal = new CantidadModal(product.Nombre);
                 var win = Window.GetWindow(this);
                 if (win != null) modal.Owner = win;
                 
@@ -509,7 +509,7 @@ namespace Punto_de_Venta.Vistas
             {
                 if (product.PedirCantidadAlCobrar)
                 {
-                    var modal = new Vistas.CantidadModal(product.Nombre);
+                    var modal = new CantidadModal(product.Nombre);
                     var win = Window.GetWindow(this);
                     if (win != null) modal.Owner = win;
                     

@@ -1,6 +1,5 @@
 using Microsoft.Data.Sqlite;
 using Punto_de_Venta.Datos;
-using Punto_de_Venta.Enums;
 using Punto_de_Venta.Modelos;
 using Punto_de_Venta.Servicios;
 using System;
@@ -212,11 +211,11 @@ namespace Punto_de_Venta.Vistas
         /// <summary>
         /// SearchMessage must exist in the markup, because the FindName result is used directly.
         /// </summary>
-        private void ShowPurchaseFeedback(bool succeeded, string message)
+        private void ShowPurchaseFeedback(bool success, string message)
         {
             var messageText = FindName("SearchMessage") as System.Windows.Controls.TextBlock;
             messageText.Text = message;
-            messageText.Foreground = succeeded ? Brushes.ForestGreen : Brushes.Firebrick;
+            messageText.Foreground = success ? Brushes.ForestGreen : Brushes.Firebrick;
             _purchaseFeedbackVisible = true;
         }
 

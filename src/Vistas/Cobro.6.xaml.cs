@@ -1,10 +1,5 @@
 using Punto_de_Venta;
-using Punto_de_Venta.Data;
-using Punto_de_Venta.Dialogos;
-using Punto_de_Venta.Informes;
-using Punto_de_Venta.Impresion;
 using Punto_de_Venta.Servicios;
-using Punto_de_Venta.Vistas.Controles;
 using System.Media;
 using System.Windows;
 using System.Windows.Controls;

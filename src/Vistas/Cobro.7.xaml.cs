@@ -16,13 +16,12 @@ namespace Punto_de_Venta.Vistas
 {
     public partial class Cobro : UserControl, ILimpiarSeleccion, IManejadorEscape
     {
-        private bool _modalAbierto = false;
         /// <summary>
         /// Overlays are checked from highest priority down, and each visible overlay returns before
         /// the shortcuts below it. That is why keys such as F2 or Enter mean one thing inside a
         /// modal and another on the main screen.
         /// </summary>
-        private async void UserControl_KeyDown(object sender, KeyEventArgs e)
+        private async Task ProcesarPreviewKeyDownAsync(KeyEventArgs e)
         {
             // Holding a key down must not repeat actions such as adding a product or opening the
             // drawer.
@@ -259,7 +258,8 @@ namespace Punto_de_Venta.Vistas
                     // with an empty cart there is nothing to pause.
                     if (Cart.Count > 0)
                     {
-                        PausarVentaActual(abrirModalVentasEnEsperaAlFinalizar: true);
+                        PausarVentaActual();
+                        if (Cart.Count == 0) AbrirModalVentasEnEspera();
                     }
                     else
                     {

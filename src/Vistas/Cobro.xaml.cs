@@ -1,8 +1,6 @@
 using Punto_de_Venta.Datos;
-using Punto_de_Venta.Modales;
 using Punto_de_Venta.Modelos;
 using Punto_de_Venta.Servicios;
-using Punto_de_Venta.Utils;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
