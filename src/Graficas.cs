@@ -83,6 +83,32 @@ namespace Punto_de_Venta
         public ObservableCollection<CorteAuditoriaItem> CortesAuditoria { get; } = [];
         public ObservableCollection<FilaTablaMetricasItem> FilasTablaMetricas { get; } = [];
 
+        /// <summary>Prints the row's shift (a CorteAuditoriaItem) on the thermal printer.</summary>
+        public ICommand ImprimirReporteCortePdf_1mmCommand => new ComandoImprimirCorte(this);
+
+        private sealed class ComandoImprimirCorte(Graficas vista) : ICommand
+        {
+            public event EventHandler CanExecuteChanged { add { } remove { } }
+            public bool CanExecute(object parameter) => parameter is CorteAuditoriaItem;
+            public void Execute(object parameter) => vista.ImprimirCorte((CorteAuditoriaItem)parameter);
+        }
+
+        private void ImprimirCorte(CorteAuditoriaItem item)
+        {
+            var corte = _cortes.FirstOrDefault(c => c.Id == item.TurnoId);
+            if (corte == null) return;
+            var config = AppConfig.Load(false);
+            if (!TicketService.EsImpresoraConfiguradaValida(config.ImpresoraSeleccionada))
+            {
+                ToastNotification.Show("No hay una impresora configurada en Ajustes.", ToastType.Warning);
+                return;
+            }
+            if (TicketService.ImprimirTextoFisico(config.ImpresoraSeleccionada, TicketService.GenerarTextoCorteCaja(corte, config), out string error, config.AnchoTicketCaracteres))
+                ToastNotification.Show($"Corte del turno #{corte.Id} enviado a imprimir.", ToastType.Success);
+            else
+                ToastNotification.Show("No se pudo imprimir el corte: " + error, ToastType.Error);
+        }
+
         /// <summary>
         /// The buttons show a lock prefix when the licence is not premium. This runs on every show
         /// so an activation takes effect without a restart.

@@ -131,6 +131,7 @@ namespace Punto_de_Venta
             // Change main chart based on selected view
             if (_currentView == ChartView.CortesCaja)
             {
+                if (TableViewContainer != null) TableViewContainer.Visibility = Visibility.Visible;
                 CortesContainerView.Visibility = Visibility.Visible;
                 CargarTablaCortes(filteredCortes);
             }

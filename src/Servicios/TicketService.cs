@@ -417,6 +417,41 @@ public static class TicketService
     }
 
     /// <summary>
+    /// The shift's cash-cut report (ticket Z) for the thermal printer: opening and closing,
+    /// float, sales by method, cash in and out, expected, counted and the difference.
+    /// </summary>
+    public static string GenerarTextoCorteCaja(CorteCaja corte, AppConfig config)
+    {
+        var culture = System.Globalization.CultureInfo.GetCultureInfo("es-MX");
+        int ancho = config.AnchoTicketCaracteres > 0 ? config.AnchoTicketCaracteres : 32;
+        var sb = new StringBuilder();
+        void Linea(string etiqueta, decimal valor) => sb.AppendLine(etiqueta + AlinearDerecha(valor.ToString("C2", culture), ancho - etiqueta.Length));
+
+        if (!string.IsNullOrWhiteSpace(config.NombreNegocio))
+            sb.AppendLine(CentrarTexto(config.NombreNegocio.Trim(), ancho));
+        sb.AppendLine(CentrarTexto("CORTE DE CAJA (Z)", ancho));
+        sb.AppendLine(new string('-', ancho));
+        sb.AppendLine($"Turno: #{corte.Id} ({corte.Estado})");
+        sb.AppendLine($"Apertura: {corte.FechaHora:dd/MM/yyyy hh:mm tt}");
+        if (corte.FechaHoraCierre.HasValue)
+            sb.AppendLine($"Cierre:   {corte.FechaHoraCierre:dd/MM/yyyy hh:mm tt}");
+        sb.AppendLine(new string('-', ancho));
+        Linea("Fondo inicial", corte.FondoInicial);
+        Linea("Ventas efectivo", corte.VentasEfectivo);
+        Linea("Ventas tarjeta", corte.VentasTarjeta);
+        Linea("Ventas transf.", corte.VentasTransferencia);
+        Linea("Entradas", corte.EntradasEfectivo);
+        Linea("Salidas", corte.SalidasEfectivo);
+        sb.AppendLine(new string('-', ancho));
+        Linea("Esperado", corte.TotalEsperado);
+        Linea("Contado", corte.TotalContado);
+        Linea("Diferencia", corte.Diferencia);
+        if (!string.IsNullOrWhiteSpace(corte.Observaciones))
+            sb.AppendLine("Obs: " + corte.Observaciones.Trim());
+        return sb.ToString();
+    }
+
+    /// <summary>
     /// Text as long as or longer than the width is cut to the width, not centered.
     /// </summary>
     public static string CentrarTexto(string texto, int ancho)
