@@ -134,7 +134,7 @@ REGLAS ESTRICTAS:
                         { "precio", new { type = "NUMBER", description = "Precio de venta al publico." } },
                         { "stock", new { type = "NUMBER", description = "Existencia inicial." } },
                         { "stockMinimo", new { type = "NUMBER", description = "Stock minimo para alerta de inventario bajo (por defecto 5)." } },
-                        { "esPorPeso", new { type = "BOOLEAN", description = "True si se vende por kilo/granel." } }
+                        { "seVendePorPeso", new { type = "BOOLEAN", description = "True si se vende por kilo/granel." } }
                     },
                     required = new[] { "nombre", "precio" }
                 }
@@ -149,17 +149,17 @@ REGLAS ESTRICTAS:
                     properties = new Dictionary<string, object>
                     {
                         { "id", new { type = "INTEGER", description = "ID del producto si se conoce." } },
-                        { "codigoOReferencia", new { type = "STRING", description = "Codigo de barras o nombre actual para ubicar el producto si no se tiene el ID." } },
+                        { "busqueda", new { type = "STRING", description = "Codigo de barras o nombre actual para ubicar el producto si no se tiene el ID." } },
                         { "nuevoNombre", new { type = "STRING", description = "Nuevo nombre (opcional)." } },
                         { "nuevoCodigo", new { type = "STRING", description = "Nuevo codigo de barras (opcional)." } },
                         { "nuevaCategoria", new { type = "STRING", description = "Nueva categoria (opcional)." } },
-                        { "costo", new { type = "NUMBER", description = "Nuevo costo de compra (opcional)." } },
-                        { "precio", new { type = "NUMBER", description = "Nuevo precio de venta (opcional)." } },
-                        { "stock", new { type = "NUMBER", description = "Fija el stock total exacto (opcional)." } },
-                        { "agregarStock", new { type = "NUMBER", description = "Cantidad a sumar (positivo) o restar (negativo) al stock actual (opcional)." } },
-                        { "stockMinimo", new { type = "NUMBER", description = "Nuevo stock minimo para alerta de inventario bajo (opcional)." } },
-                        { "esPorPeso", new { type = "BOOLEAN", description = "Cambiar si se vende por peso (opcional)." } },
-                        { "pideCantidad", new { type = "BOOLEAN", description = "Cambiar si pide cantidad manual al cobrar (opcional)." } }
+                        { "nuevoCosto", new { type = "NUMBER", description = "Nuevo costo de compra (opcional)." } },
+                        { "nuevoPrecio", new { type = "NUMBER", description = "Nuevo precio de venta (opcional)." } },
+                        { "nuevoStock", new { type = "NUMBER", description = "Fija el stock total exacto (opcional)." } },
+                        { "sumarStock", new { type = "NUMBER", description = "Cantidad a sumar (positivo) o restar (negativo) al stock actual (opcional)." } },
+                        { "nuevoStockMinimo", new { type = "NUMBER", description = "Nuevo stock minimo para alerta de inventario bajo (opcional)." } },
+                        { "seVendePorPeso", new { type = "BOOLEAN", description = "Cambiar si se vende por peso (opcional)." } },
+                        { "pedirCantidadAlCobrar", new { type = "BOOLEAN", description = "Cambiar si pide cantidad manual al cobrar (opcional)." } }
                     }
                 }
             },
@@ -189,7 +189,7 @@ REGLAS ESTRICTAS:
                     properties = new Dictionary<string, object>
                     {
                         { "id", new { type = "INTEGER", description = "ID del producto si se conoce." } },
-                        { "codigoONombre", new { type = "STRING", description = "Codigo de barras o nombre del producto a eliminar." } }
+                        { "busqueda", new { type = "STRING", description = "Codigo de barras o nombre del producto a eliminar." } }
                     }
                 }
             },
@@ -207,7 +207,7 @@ REGLAS ESTRICTAS:
                         { "concepto", new { type = "STRING", description = "Concepto o articulos fiados." } },
                         { "telefono", new { type = "STRING", description = "Telefono o WhatsApp opcional del cliente." } },
                         { "tieneInteres", new { type = "BOOLEAN", description = "True para habilitar interes al deudor (opcional)." } },
-                        { "interesMonto", new { type = "NUMBER", description = "Porcentaje (%) o monto fijo ($) de interes si tieneInteres es true." } },
+                        { "porcentajeInteres", new { type = "NUMBER", description = "Porcentaje (%) o monto fijo ($) de interes si tieneInteres es true." } },
                         { "tipoInteres", new { type = "STRING", description = "PorcentajeSaldo, PorcentajeOriginal o MontoFijo (por defecto PorcentajeSaldo)." } },
                         { "frecuenciaInteres", new { type = "STRING", description = "Unico, Diario, Semanal o Mensual (por defecto Unico)." } }
                     },
@@ -224,13 +224,13 @@ REGLAS ESTRICTAS:
                     properties = new Dictionary<string, object>
                     {
                         { "id", new { type = "INTEGER", description = "ID del deudor si se conoce." } },
-                        { "nombreOTelefono", new { type = "STRING", description = "Nombre o telefono del deudor a buscar." } },
+                        { "busqueda", new { type = "STRING", description = "Nombre o telefono del deudor a buscar." } },
                         { "nuevoNombre", new { type = "STRING", description = "Nuevo nombre del deudor (opcional)." } },
                         { "nuevoTelefono", new { type = "STRING", description = "Nuevo telefono (opcional)." } },
                         { "nuevoConcepto", new { type = "STRING", description = "Nuevo concepto (opcional)." } },
                         { "nuevoMontoOriginal", new { type = "NUMBER", description = "Nuevo monto original total de la deuda (opcional)." } },
                         { "tieneInteres", new { type = "BOOLEAN", description = "Habilitar o deshabilitar interes (opcional)." } },
-                        { "interesMonto", new { type = "NUMBER", description = "Nuevo porcentaje (%) o monto fijo ($) de interes (opcional)." } },
+                        { "porcentajeInteres", new { type = "NUMBER", description = "Nuevo porcentaje (%) o monto fijo ($) de interes (opcional)." } },
                         { "tipoInteres", new { type = "STRING", description = "PorcentajeSaldo, PorcentajeOriginal o MontoFijo (opcional)." } },
                         { "frecuenciaInteres", new { type = "STRING", description = "Unico, Diario, Semanal o Mensual (opcional)." } }
                     }
@@ -246,7 +246,7 @@ REGLAS ESTRICTAS:
                     properties = new Dictionary<string, object>
                     {
                         { "id", new { type = "INTEGER", description = "ID del deudor si se conoce." } },
-                        { "nombreOTelefono", new { type = "STRING", description = "Nombre o telefono del deudor." } },
+                        { "busqueda", new { type = "STRING", description = "Nombre o telefono del deudor." } },
                         { "monto", new { type = "NUMBER", description = "Monto del abono en pesos (mayor a 0 y menor o igual al saldo restante)." } },
                         { "metodoPago", new { type = "STRING", description = "Metodo de pago: Efectivo, Tarjeta o Transferencia (por defecto Efectivo)." } }
                     },
@@ -263,7 +263,7 @@ REGLAS ESTRICTAS:
                     properties = new Dictionary<string, object>
                     {
                         { "id", new { type = "INTEGER", description = "ID del deudor si se conoce." } },
-                        { "nombreOTelefono", new { type = "STRING", description = "Nombre o telefono del deudor a eliminar." } }
+                        { "busqueda", new { type = "STRING", description = "Nombre o telefono del deudor a eliminar." } }
                     }
                 }
             },
@@ -276,7 +276,7 @@ REGLAS ESTRICTAS:
                     type = "OBJECT",
                     properties = new Dictionary<string, object>
                     {
-                        { "busqueda", new { type = "STRING", description = "Texto opcional para filtrar por nombre o tipo de promocion." } },
+                        { "consulta", new { type = "STRING", description = "Texto opcional para filtrar por nombre o tipo de promocion." } },
                         { "soloActivas", new { type = "BOOLEAN", description = "Si es true, devuelve solo promociones activas y vigentes." } }
                     }
                 }
@@ -292,14 +292,14 @@ REGLAS ESTRICTAS:
                     {
                         { "nombre", new { type = "STRING", description = "Nombre descriptivo de la promocion." } },
                         { "tipo", new { type = "STRING", description = "Tipo exacto: Volumen, Mayoreo, Combo o PorcentajeSegundo." } },
-                        { "productoId", new { type = "INTEGER", description = "ID del producto principal." } },
-                        { "productoReferencia", new { type = "STRING", description = "Codigo o nombre del producto principal si no se dio ID." } },
+                        { "productoPrincipalId", new { type = "INTEGER", description = "ID del producto principal." } },
+                        { "productoPrincipalBusqueda", new { type = "STRING", description = "Codigo o nombre del producto principal si no se dio ID." } },
                         { "productoSecundarioId", new { type = "INTEGER", description = "ID del segundo producto (obligatorio para Combo)." } },
-                        { "productoSecundarioReferencia", new { type = "STRING", description = "Codigo o nombre del segundo producto (opcional si se da ID, solo Combo)." } },
-                        { "cantidadRequerida", new { type = "INTEGER", description = "Cantidad minima (al menos 2 para Volumen o Mayoreo)." } },
-                        { "precioPromocional", new { type = "NUMBER", description = "Para Volumen: precio total por paquete. Para Mayoreo: precio unitario especial." } },
-                        { "precioCombo", new { type = "NUMBER", description = "Precio total del combo (solo Combo)." } },
-                        { "descuentoPorcentaje", new { type = "NUMBER", description = "Porcentaje de descuento en la segunda unidad, de 1 a 100 (solo PorcentajeSegundo)." } },
+                        { "productoSecundarioBusqueda", new { type = "STRING", description = "Codigo o nombre del segundo producto (opcional si se da ID, solo Combo)." } },
+                        { "cantidadMinima", new { type = "INTEGER", description = "Cantidad minima (al menos 2 para Volumen o Mayoreo)." } },
+                        { "precioEspecial", new { type = "NUMBER", description = "Para Volumen: precio total por paquete. Para Mayoreo: precio unitario especial." } },
+                        { "precioComboTotal", new { type = "NUMBER", description = "Precio total del combo (solo Combo)." } },
+                        { "porcentajeDescuento", new { type = "NUMBER", description = "Porcentaje de descuento en la segunda unidad, de 1 a 100 (solo PorcentajeSegundo)." } },
                         { "fechaInicio", new { type = "STRING", description = "Fecha inicio opcional formato yyyy-MM-dd." } },
                         { "fechaFin", new { type = "STRING", description = "Fecha fin opcional formato yyyy-MM-dd." } },
                         { "activa", new { type = "BOOLEAN", description = "Si inicia activa (true por defecto)." } }
@@ -317,21 +317,21 @@ REGLAS ESTRICTAS:
                     properties = new Dictionary<string, object>
                     {
                         { "id", new { type = "INTEGER", description = "ID de la promocion si se conoce." } },
-                        { "nombreOReferencia", new { type = "STRING", description = "Nombre de la promocion a editar." } },
+                        { "busqueda", new { type = "STRING", description = "Nombre de la promocion a editar." } },
                         { "nuevoNombre", new { type = "STRING", description = "Nuevo nombre opcional." } },
                         { "activa", new { type = "BOOLEAN", description = "Activar (true) o pausar/desactivar (false)." } },
-                        { "tipo", new { type = "STRING", description = "Nuevo tipo opcional: Volumen, Mayoreo, Combo o PorcentajeSegundo." } },
-                        { "productoId", new { type = "INTEGER", description = "Nuevo ID del producto principal (opcional)." } },
-                        { "productoReferencia", new { type = "STRING", description = "Codigo o nombre del nuevo producto principal (opcional)." } },
+                        { "nuevoTipo", new { type = "STRING", description = "Nuevo tipo opcional: Volumen, Mayoreo, Combo o PorcentajeSegundo." } },
+                        { "productoPrincipalId", new { type = "INTEGER", description = "Nuevo ID del producto principal (opcional)." } },
+                        { "productoPrincipalBusqueda", new { type = "STRING", description = "Codigo o nombre del nuevo producto principal (opcional)." } },
                         { "productoSecundarioId", new { type = "INTEGER", description = "Nuevo ID del segundo producto (Combo, opcional)." } },
-                        { "productoSecundarioReferencia", new { type = "STRING", description = "Codigo o nombre del segundo producto (Combo, opcional)." } },
-                        { "cantidadRequerida", new { type = "INTEGER", description = "Nueva cantidad minima (Volumen/Mayoreo)." } },
-                        { "precioPromocional", new { type = "NUMBER", description = "Nuevo precio especial (Volumen/Mayoreo)." } },
-                        { "precioCombo", new { type = "NUMBER", description = "Nuevo precio total combo (Combo)." } },
-                        { "descuentoPorcentaje", new { type = "NUMBER", description = "Nuevo porcentaje 1-100 en segunda unidad (PorcentajeSegundo)." } },
+                        { "productoSecundarioBusqueda", new { type = "STRING", description = "Codigo o nombre del segundo producto (Combo, opcional)." } },
+                        { "cantidadMinima", new { type = "INTEGER", description = "Nueva cantidad minima (Volumen/Mayoreo)." } },
+                        { "precioEspecial", new { type = "NUMBER", description = "Nuevo precio especial (Volumen/Mayoreo)." } },
+                        { "precioComboTotal", new { type = "NUMBER", description = "Nuevo precio total combo (Combo)." } },
+                        { "porcentajeDescuento", new { type = "NUMBER", description = "Nuevo porcentaje 1-100 en segunda unidad (PorcentajeSegundo)." } },
                         { "fechaInicio", new { type = "STRING", description = "Nueva fecha inicio yyyy-MM-dd." } },
                         { "fechaFin", new { type = "STRING", description = "Nueva fecha fin yyyy-MM-dd." } },
-                        { "quitarVigencia", new { type = "BOOLEAN", description = "Si es true, quita las fechas de vigencia." } }
+                        { "quitarLimiteFechas", new { type = "BOOLEAN", description = "Si es true, quita las fechas de vigencia." } }
                     }
                 }
             },
@@ -345,7 +345,7 @@ REGLAS ESTRICTAS:
                     properties = new Dictionary<string, object>
                     {
                         { "id", new { type = "INTEGER", description = "ID de la promocion si se conoce." } },
-                        { "nombreOReferencia", new { type = "STRING", description = "Nombre de la promocion a eliminar." } }
+                        { "busqueda", new { type = "STRING", description = "Nombre de la promocion a eliminar." } }
                     }
                 }
             },
@@ -365,7 +365,7 @@ REGLAS ESTRICTAS:
                     properties = new Dictionary<string, object>
                     {
                         { "fondoInicial", new { type = "NUMBER", description = "Monto inicial en efectivo en caja." } },
-                        { "observaciones", new { type = "STRING", description = "Concepto opcional de apertura." } }
+                        { "concepto", new { type = "STRING", description = "Concepto opcional de apertura." } }
                     },
                     required = new[] { "fondoInicial" }
                 }
@@ -410,7 +410,7 @@ REGLAS ESTRICTAS:
                     type = "OBJECT",
                     properties = new Dictionary<string, object>
                     {
-                        { "limite", new { type = "INTEGER", description = "Cantidad maxima de ventas recientes a mostrar (por defecto 10, max 30)." } }
+                        { "cantidad", new { type = "INTEGER", description = "Cantidad maxima de ventas recientes a mostrar (por defecto 10, max 30)." } }
                     }
                 }
             },
@@ -454,7 +454,7 @@ REGLAS ESTRICTAS:
                         { "titulo", new { type = "STRING", description = "Titulo o nombre del contacto/proveedor." } },
                         { "telefono", new { type = "STRING", description = "Telefono opcional." } },
                         { "contenido", new { type = "STRING", description = "Contenido o nota." } },
-                        { "fijada", new { type = "BOOLEAN", description = "True para fijar arriba." } }
+                        { "esFijado", new { type = "BOOLEAN", description = "True para fijar arriba." } }
                     },
                     required = new[] { "titulo" }
                 }
@@ -498,7 +498,7 @@ REGLAS ESTRICTAS:
                                         { "precio", new { type = "NUMBER", description = "Precio de venta al publico sugerido." } },
                                         { "stock", new { type = "NUMBER", description = "Existencia inicial (por defecto 0 si no se indica)." } },
                                         { "stockMinimo", new { type = "NUMBER", description = "Stock minimo (por defecto 5)." } },
-                                        { "esPorPeso", new { type = "BOOLEAN", description = "True si es a granel/peso." } }
+                                        { "seVendePorPeso", new { type = "BOOLEAN", description = "True si es a granel/peso." } }
                                     },
                                     required = new[] { "nombre", "precio" }
                                 }
@@ -518,7 +518,7 @@ REGLAS ESTRICTAS:
                     properties = new Dictionary<string, object>
                     {
                         { "id", new { type = "INTEGER", description = "ID de la nota." } },
-                        { "titulo", new { type = "STRING", description = "Titulo aproximado si no se tiene el ID." } }
+                        { "busqueda", new { type = "STRING", description = "Titulo aproximado si no se tiene el ID." } }
                     }
                 }
             }
