@@ -281,7 +281,7 @@ namespace Punto_de_Venta.Servicios
         {
             try
             {
-                string tokenFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "POS_DataStorage", "GoogleDriveTokenStore_Secure");
+                string tokenFolder = Path.Combine(DatabaseHelper.DbFolder, "GoogleDriveTokenStore_Secure");
 
                 if (!Directory.Exists(tokenFolder))
                     return false;
