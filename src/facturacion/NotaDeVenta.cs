@@ -4,7 +4,6 @@ using System.Linq;
 using System.IO;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
-using MessagingToolkit.QRCode.Codec;
 using Punto_de_Venta.Clases.Models;
 
 namespace Punto_de_Venta.facturacion
@@ -43,39 +42,39 @@ namespace Punto_de_Venta.facturacion
                 // the text and column 2 the header colour. A name not in the list leaves that
                 // colour at its previous value, which is null if it was never set.
                 if (enlace.lector[0].ToString() == "Azul")
-                    colorFondo = iTextSharp.text.BaseColor.BLUE;
+                    colorFondo = iTextSharp.text.BaseColor.Blue;
                 else if (enlace.lector[0].ToString() == "Blanco")
-                    colorFondo = iTextSharp.text.BaseColor.WHITE;
+                    colorFondo = iTextSharp.text.BaseColor.White;
                 else if (enlace.lector[0].ToString() == "Gris")
-                    colorFondo = iTextSharp.text.BaseColor.LIGHT_GRAY;
+                    colorFondo = iTextSharp.text.BaseColor.LightGray;
                 else if (enlace.lector[0].ToString() == "Negro")
-                    colorFondo = iTextSharp.text.BaseColor.BLACK;
+                    colorFondo = iTextSharp.text.BaseColor.Black;
                 else if (enlace.lector[0].ToString() == "Verde")
-                    colorFondo = iTextSharp.text.BaseColor.GREEN;
+                    colorFondo = iTextSharp.text.BaseColor.Green;
                 else if (enlace.lector[0].ToString() == "Amarillo")
-                    colorFondo = iTextSharp.text.BaseColor.YELLOW;
+                    colorFondo = iTextSharp.text.BaseColor.Yellow;
 
                 if (enlace.lector[1].ToString() == "Azul")
-                    texto = iTextSharp.text.BaseColor.BLUE;
+                    texto = iTextSharp.text.BaseColor.Blue;
                 else if (enlace.lector[1].ToString() == "Blanco")
-                    texto = iTextSharp.text.BaseColor.WHITE;
+                    texto = iTextSharp.text.BaseColor.White;
                 else if (enlace.lector[1].ToString() == "Gris")
-                    texto = iTextSharp.text.BaseColor.GRAY;
+                    texto = iTextSharp.text.BaseColor.Gray;
                 else if (enlace.lector[1].ToString() == "Negro")
-                    texto = iTextSharp.text.BaseColor.BLACK;
+                    texto = iTextSharp.text.BaseColor.Black;
                 else if (enlace.lector[1].ToString() == "Verde")
-                    texto = iTextSharp.text.BaseColor.GREEN;
+                    texto = iTextSharp.text.BaseColor.Green;
 
                 if (enlace.lector[2].ToString() == "Azul")
-                    encabezado = iTextSharp.text.BaseColor.BLUE;
+                    encabezado = iTextSharp.text.BaseColor.Blue;
                 else if (enlace.lector[2].ToString() == "Blanco")
-                    encabezado = iTextSharp.text.BaseColor.WHITE;
+                    encabezado = iTextSharp.text.BaseColor.White;
                 else if (enlace.lector[2].ToString() == "Gris")
-                    encabezado = iTextSharp.text.BaseColor.GRAY;
+                    encabezado = iTextSharp.text.BaseColor.Gray;
                 else if (enlace.lector[2].ToString() == "Negro")
-                    encabezado = iTextSharp.text.BaseColor.BLACK;
+                    encabezado = iTextSharp.text.BaseColor.Black;
                 else if (enlace.lector[2].ToString() == "Verde")
-                    encabezado = iTextSharp.text.BaseColor.GREEN;
+                    encabezado = iTextSharp.text.BaseColor.Green;
 
             }
             enlace.lector.Dispose();
@@ -90,7 +89,7 @@ namespace Punto_de_Venta.facturacion
             verSetting();
             verCFDI xml = new verCFDI();
             xml.cargarXML(xmlFile);
-            Document doc = new Document(PageSize.LETTER, 1, 1, 40, 40);
+            Document doc = new Document(PageSize.Letter, 1, 1, 40, 40);
 
             // The PDF goes next to the XML with the same base name, for example "C:\x\A1.xml"
             // becomes "C:\x\A1.pdf". FileMode.Create overwrites an existing PDF of that name.
@@ -153,7 +152,7 @@ namespace Punto_de_Venta.facturacion
             {
                 PdfPCell borderless = new PdfPCell(gif);
 
-                borderless.BorderColor = BaseColor.WHITE;
+                borderless.BorderColor = BaseColor.White;
                 // The logo cell spans six rows of this one-column table.
                 borderless.Rowspan = 6;
                 tableHeader.AddCell(borderless);
@@ -169,14 +168,14 @@ namespace Punto_de_Venta.facturacion
             PdfPCell borderlessFechaEmision = new PdfPCell(new Phrase(
                 "Fecha y hora de Emisión: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), negroS));
 
-            borderlessFechaEmision.BorderColor = iTextSharp.text.BaseColor.WHITE;
+            borderlessFechaEmision.BorderColor = iTextSharp.text.BaseColor.White;
             borderlessFechaEmision.Border = Rectangle.BOX;
             infoFechaHeader.AddCell(borderlessFechaEmision);
 
             //no.folio            
             PdfPCell borderlessFolio = new PdfPCell(new Phrase(
                "Folio: " + xml.folio(), negroS));
-            borderlessFolio.BorderColor = iTextSharp.text.BaseColor.WHITE;
+            borderlessFolio.BorderColor = iTextSharp.text.BaseColor.White;
             borderlessFolio.Border = Rectangle.BOX;
             infoFechaHeader.AddCell(borderlessFolio);
 
@@ -220,7 +219,7 @@ namespace Punto_de_Venta.facturacion
                 textoEmisor += "\nTelefono: " + datosEmpresas[0];
 
             cell = new PdfPCell(new Phrase(textoEmisor, white));
-            cell.BackgroundColor = iTextSharp.text.BaseColor.WHITE;
+            cell.BackgroundColor = iTextSharp.text.BaseColor.White;
             cell.BorderColor = colorFondo;
             cell.Border = Rectangle.BOX;
             cell.PaddingBottom = 8f;
@@ -243,7 +242,7 @@ namespace Punto_de_Venta.facturacion
 
             cell = new PdfPCell(new Phrase(receptorText, white));
             cell.HorizontalAlignment = Element.ALIGN_CENTER;
-            cell.BackgroundColor = iTextSharp.text.BaseColor.WHITE;
+            cell.BackgroundColor = iTextSharp.text.BaseColor.White;
             cell.BorderColor = colorFondo;
             cell.Border = Rectangle.BOX;
             table1.AddCell(cell);
@@ -282,7 +281,7 @@ namespace Punto_de_Venta.facturacion
 
                 celda2 = new PdfPCell(new Phrase(textoDatos2, white));
                 celda2.HorizontalAlignment = Element.ALIGN_CENTER;
-                celda2.BackgroundColor = iTextSharp.text.BaseColor.WHITE;
+                celda2.BackgroundColor = iTextSharp.text.BaseColor.White;
                 celda2.BorderColor = colorFondo;
                 celda2.Border = Rectangle.BOX;
                 table2.AddCell(celda2);
@@ -298,8 +297,8 @@ namespace Punto_de_Venta.facturacion
                 foreach (String unCampo in listado)
                 {
                     PdfPCell celdaT = new PdfPCell(new Phrase(unCampo, negro));
-                    celdaT.BackgroundColor = iTextSharp.text.BaseColor.WHITE;
-                    celdaT.BorderColor = iTextSharp.text.BaseColor.WHITE;
+                    celdaT.BackgroundColor = iTextSharp.text.BaseColor.White;
+                    celdaT.BorderColor = iTextSharp.text.BaseColor.White;
                     celdaT.Border = Rectangle.BOX;
                     celdaT.HorizontalAlignment = Element.ALIGN_CENTER;
                     celdaT.VerticalAlignment = Element.ALIGN_MIDDLE;
@@ -363,7 +362,7 @@ namespace Punto_de_Venta.facturacion
 
                         subcelda.VerticalAlignment = Element.ALIGN_MIDDLE;
                         subcelda.Colspan = 1;
-                        subcelda.BorderColor = iTextSharp.text.BaseColor.LIGHT_GRAY;
+                        subcelda.BorderColor = iTextSharp.text.BaseColor.LightGray;
                         subcelda.Border = 2;
                         subcelda.BorderWidthBottom = 0.3f;
                         subcelda.BorderWidthLeft = 0.3f;
@@ -395,8 +394,8 @@ namespace Punto_de_Venta.facturacion
                 foreach (String unCampo in list)
                 {
                     PdfPCell celdaT = new PdfPCell(new Phrase(unCampo, negro));
-                    celdaT.BackgroundColor = iTextSharp.text.BaseColor.WHITE;
-                    celdaT.BorderColor = iTextSharp.text.BaseColor.WHITE;
+                    celdaT.BackgroundColor = iTextSharp.text.BaseColor.White;
+                    celdaT.BorderColor = iTextSharp.text.BaseColor.White;
                     celdaT.Border = Rectangle.BOX;
                     celdaT.HorizontalAlignment = Element.ALIGN_CENTER;
                     celdaT.VerticalAlignment = Element.ALIGN_MIDDLE;
@@ -460,7 +459,7 @@ namespace Punto_de_Venta.facturacion
 
                             subcelda.VerticalAlignment = Element.ALIGN_MIDDLE;
                             subcelda.Colspan = 1;
-                            subcelda.BorderColor = iTextSharp.text.BaseColor.LIGHT_GRAY;
+                            subcelda.BorderColor = iTextSharp.text.BaseColor.LightGray;
                             subcelda.Border = 2;
                             subcelda.BorderWidthBottom = 0.3f;
                             subcelda.BorderWidthLeft = 0.3f;
@@ -498,7 +497,7 @@ namespace Punto_de_Venta.facturacion
                 conLetra.VerticalAlignment = Element.ALIGN_MIDDLE;
                 conLetra.Colspan = 2;
                 conLetra.Rowspan = 12;
-                conLetra.BorderColor = iTextSharp.text.BaseColor.LIGHT_GRAY;
+                conLetra.BorderColor = iTextSharp.text.BaseColor.LightGray;
                 conLetra.Border = Rectangle.BOX;
                 conLetra.BorderWidthBottom = 0.3f;
                 conLetra.BorderWidthLeft = 0.3f;
@@ -512,8 +511,8 @@ namespace Punto_de_Venta.facturacion
                 conLetra = new PdfPCell(new Phrase("", negro));
                 conLetra.VerticalAlignment = Element.ALIGN_MIDDLE;
                 conLetra.HorizontalAlignment = Element.ALIGN_CENTER;
-                conLetra.BorderColor = iTextSharp.text.BaseColor.WHITE;
-                conLetra.BackgroundColor = iTextSharp.text.BaseColor.WHITE;
+                conLetra.BorderColor = iTextSharp.text.BaseColor.White;
+                conLetra.BackgroundColor = iTextSharp.text.BaseColor.White;
                 conLetra.BorderWidthBottom = 0.3f;
                 conLetra.BorderWidthLeft = 0.3f;
                 conLetra.BorderWidthRight = 0.3f;
@@ -526,7 +525,7 @@ namespace Punto_de_Venta.facturacion
                 conLetra = new PdfPCell(new Phrase("Total: " + Convert.ToDouble(total).ToString("$#,###,##0.00"), negro));
                 conLetra.HorizontalAlignment = Element.ALIGN_RIGHT;
                 conLetra.VerticalAlignment = Element.ALIGN_MIDDLE;
-                conLetra.BorderColor = iTextSharp.text.BaseColor.LIGHT_GRAY;
+                conLetra.BorderColor = iTextSharp.text.BaseColor.LightGray;
                 conLetra.Border = Rectangle.BOX;
                 conLetra.BorderWidthBottom = 0.3f;
                 conLetra.BorderWidthLeft = 0.3f;
@@ -544,7 +543,7 @@ namespace Punto_de_Venta.facturacion
             PdfPTable tableComentario = new PdfPTable(1);
             PdfPCell comment = new PdfPCell(new Phrase("ESTE DOCUMENTO ES UNA NOTA DE VENTA", negro));
             comment.HorizontalAlignment = Element.ALIGN_CENTER;
-            comment.BorderColor = iTextSharp.text.BaseColor.LIGHT_GRAY;
+            comment.BorderColor = iTextSharp.text.BaseColor.LightGray;
             comment.BackgroundColor = colorFondo;
             comment.PaddingBottom = 4f;
             comment.PaddingTop = 2f;
@@ -569,7 +568,7 @@ namespace Punto_de_Venta.facturacion
                 PdfPCell logo = new PdfPCell(foto);
                 logo.Rowspan = 2;
                 logo.HorizontalAlignment = Element.ALIGN_CENTER;
-                logo.BorderColor = iTextSharp.text.BaseColor.WHITE;
+                logo.BorderColor = iTextSharp.text.BaseColor.White;
                 tableDerechos.AddCell(logo);
             }
 
@@ -577,7 +576,7 @@ namespace Punto_de_Venta.facturacion
             derechos.HorizontalAlignment = Element.ALIGN_CENTER;
             derechos.PaddingBottom = 4f;
             derechos.PaddingTop = 4f;
-            derechos.BorderColor = iTextSharp.text.BaseColor.WHITE;
+            derechos.BorderColor = iTextSharp.text.BaseColor.White;
             tableDerechos.AddCell(derechos);
 
             tableDerechos.SpacingBefore = 10f;

@@ -12,17 +12,17 @@ namespace Punto_de_Venta.opciones
         public void reporteGeneral(DataGridView dgv, string[] emisor, string nombreReporte, string[] headers, float[] medidaCeldas)
         {
             //inicializar documento
-            Document document = new Document(PageSize.LETTER, 20, 20, 50, 50);
+            Document document = new Document(PageSize.Letter, 20, 20, 50, 50);
                 //para poner el nombre y url del pdf
             String dondeGuardar = Path.GetFullPath(nombreReporte);  
             PdfWriter.GetInstance(document, new FileStream(dondeGuardar, FileMode.Create));
             document.Open();
 
             //Fuentes que se utilizaran
-            Font FuenteConcepto = FontFactory.GetFont("Helvetica", 10, Font.BOLD, BaseColor.BLACK);
+            Font FuenteConcepto = FontFactory.GetFont("Helvetica", 10, Font.BOLD, BaseColor.Black);
             Font FuenteReq = FontFactory.GetFont("Helvetica", 7, Font.BOLD);
             Font FuenteTableInfo = FontFactory.GetFont("Helvetica", 7, Font.NORMAL);
-            Font FuenteCredenciales = FontFactory.GetFont("Helvetica", 7, Font.NORMAL, BaseColor.GRAY);
+            Font FuenteCredenciales = FontFactory.GetFont("Helvetica", 7, Font.NORMAL, BaseColor.Gray);
 
             //Celdas Emisor//
             PdfPTable tableEmisorInfo = new PdfPTable(1);
@@ -37,7 +37,7 @@ namespace Punto_de_Venta.opciones
             cell = new PdfPCell(new Phrase(strInfoEmisor, FuenteConcepto));
             cell.HorizontalAlignment = Element.ALIGN_CENTER;
 
-            cell.BorderColor = BaseColor.WHITE;
+            cell.BorderColor = BaseColor.White;
             tableEmisorInfo.AddCell(cell);
 
             tableEmisorInfo.SpacingAfter = 10f;
@@ -54,7 +54,7 @@ namespace Punto_de_Venta.opciones
                 c.VerticalAlignment = Element.ALIGN_TOP;
                 c.Colspan = 1;
                 c.HorizontalAlignment = 1; //0=Left, 1=Centre, 2=Right
-                c.BorderColor = BaseColor.BLACK;
+                c.BorderColor = BaseColor.Black;
                 c.Border = 15; //para indicar que lados tendra
                 c.BorderWidthBottom = 0.5f;
                 c.BorderWidthLeft = 0.5f;
@@ -95,7 +95,7 @@ namespace Punto_de_Venta.opciones
                         }
                         a.VerticalAlignment = Element.ALIGN_TOP;
                         a.Colspan = 1;
-                        a.BorderColor = BaseColor.BLACK;
+                        a.BorderColor = BaseColor.Black;
                         a.Border = 15; //para indicar que lados tendra
                         a.BorderWidthBottom = 0.3f;
                         a.BorderWidthLeft = 0.3f;
@@ -124,7 +124,7 @@ namespace Punto_de_Venta.opciones
             cell = new PdfPCell(new Phrase("", FuenteReq));
             cell.HorizontalAlignment = 0; //0=Left, 1=Centre, 2=Right
             cell.VerticalAlignment = Element.ALIGN_TOP;
-            cell.BorderColor = BaseColor.WHITE;
+            cell.BorderColor = BaseColor.White;
             cell.Colspan = 2;
             cell.Rowspan = 8;
             cell.BorderWidthBottom = 0.3f;
@@ -139,7 +139,7 @@ namespace Punto_de_Venta.opciones
             cell = new PdfPCell(new Phrase("Total", FuenteReq));
             cell.HorizontalAlignment = 1; //0=Left, 1=Centre, 2=Right
             cell.VerticalAlignment = Element.ALIGN_TOP;
-            cell.BorderColor = BaseColor.BLACK;
+            cell.BorderColor = BaseColor.Black;
             cell.Border = 15;
             cell.BorderWidthBottom = 0.3f;
             cell.BorderWidthLeft = 0.3f;
@@ -151,7 +151,7 @@ namespace Punto_de_Venta.opciones
             cell = new PdfPCell(new Phrase("$ " + importe.ToString("#,###,##0.00"), FuenteReq));
             cell.HorizontalAlignment = 2; 
             cell.VerticalAlignment = Element.ALIGN_TOP;
-            cell.BorderColor = BaseColor.BLACK;
+            cell.BorderColor = BaseColor.Black;
             cell.Border = 15;
             cell.BorderWidthBottom = 0.3f;
             cell.BorderWidthLeft = 0.3f;
