@@ -1,5 +1,4 @@
 using LiveCharts;
-using LiveCharts.Configurations;
 using LiveCharts.Wpf;
 using Punto_de_Venta.Logica;
 using Punto_de_Venta.Modelo;
