@@ -28,10 +28,13 @@ public static class LicenciaService
         }
     }
 
+    /// <summary>Tells that the function is Premium and, if the user wants, opens the activation view.</summary>
     public static void MostrarMensajePremium(string funcion)
     {
-        System.Windows.MessageBox.Show(
-            $"\"{funcion}\" es una funcion de la version Premium.\nActivala desde el apartado 'Activar Premium'.",
-            "Version Premium", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+        var respuesta = Vistas.CustomMessageBox.Show(
+            $"\"{funcion}\" es una funcion de la version Premium.\n\n¿Deseas ver como activarla?",
+            "Version Premium", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Information);
+        if (respuesta == System.Windows.MessageBoxResult.Yes)
+            MainWindow.NavegarAActivacion();
     }
 }
