@@ -328,8 +328,11 @@ namespace QuestPDF.Fluent
             }
         }
 
-        public override double Medir(double ancho) =>
-            Rebanadas(ancho).Sum(r => r.Alto) + (Celdas.Count > 0 ? Rebanadas(ancho).First().Encabezado?.Alto ?? 0 : 0);
+        public override double Medir(double ancho)
+        {
+            var rebanadas = Rebanadas(ancho).ToList();
+            return rebanadas.Sum(r => r.Alto) + (Celdas.Count > 0 ? rebanadas[0].Encabezado?.Alto ?? 0 : 0);
+        }
 
         public override void Dibujar(double x, double y, double ancho, double alto)
         {
