@@ -45,7 +45,8 @@ public class ServidorLocal
         await app.StartAsync().ConfigureAwait(false);
         _app = app;
         EstaCorriendo = true;
-        PosLogger.Info("ServidorLocal", $"Escuchando en http://{ObtenerIpLocal()}:{httpPort} y https://{ObtenerIpLocal()}:{httpsPort}");
+        string ip = ObtenerIpLocal();
+        PosLogger.Info("ServidorLocal", $"Escuchando en http://{ip}:{httpPort} y https://{ip}:{httpsPort}");
     }
 
     public async Task DetenerAsync()
