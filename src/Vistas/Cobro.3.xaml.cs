@@ -284,6 +284,9 @@ namespace Punto_de_Venta.Vistas
         /// </summary>
         private void QuickCostOrMargin_TextChanged(object sender, TextChangedEventArgs e)
         {
+            // TextChanged fires while the XAML is still loading, before these boxes are assigned.
+            if (QuickCostBox == null || QuickMarginBox == null || QuickPriceBox == null) return;
+
             var ci = System.Globalization.CultureInfo.GetCultureInfo("en-US"); // Punto para decimales
             var ciEs = System.Globalization.CultureInfo.GetCultureInfo("es-ES"); // Coma para decimales local
 

@@ -37,4 +37,16 @@ public class RecursosXamlTests
             .Distinct().ToList();
         Assert.Empty(faltantes);
     }
+
+    /// <summary>A key given to a Style property must name a Style; WPF throws while the view is built otherwise.</summary>
+    [Fact]
+    public void CadaClaveUsadaComoEstiloEsUnStyle()
+    {
+        var xaml = XamlDelPrograma().Select(File.ReadAllText).ToList();
+        var noEstilos = new HashSet<string>(xaml.SelectMany(t => Regex.Matches(t, "<([\\w:.]+)\\s[^>]*?x:Key=\"([^\"]+)\"")
+            .Where(m => m.Groups[1].Value != "Style").Select(m => m.Groups[2].Value)));
+        var mal = xaml.SelectMany(t => Regex.Matches(t, @"(?:Style|BasedOn)=""\{(?:Static|Dynamic)Resource\s+([\w.]+)\}""")
+            .Select(m => m.Groups[1].Value)).Where(noEstilos.Contains).Distinct().ToList();
+        Assert.Empty(mal);
+    }
 }
