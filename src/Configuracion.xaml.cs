@@ -1541,6 +1541,15 @@ namespace Punto_de_Venta
                     }
                 }
 
+                if (ChkSegundaPantalla != null)
+                {
+                    _config.SegundaPantallaHabilitada = ChkSegundaPantalla.IsChecked == true;
+                }
+                if (CmbModoSegundaPantalla?.SelectedItem is ComboBoxItem modoSegundaPantallaItem && modoSegundaPantallaItem.Tag != null)
+                {
+                    _config.SegundaPantallaModo = modoSegundaPantallaItem.Tag.ToString() ?? "CobroCliente";
+                }
+
                 _config.Save();
 
                 // REINICIAR EL TEMPORIZADOR DE RESPALDO DE FORMA DINÁMICA al momento de guardar

@@ -195,14 +195,18 @@ namespace Punto_de_Venta.Vistas
         {
             if (Application.Current is App app)
             {
-                // The theme is saved at once, even if this creates the configuration file.
+                // Like the language, the theme is written only if the file already exists, so the
+                // welcome still shows until Finalizar or Omitir saves it.
                 bool isDark = !app.IsDarkMode;
                 app.SetDarkMode(isDark);
                 BtnThemeToggle.Content = isDark ? "☀️" : "🌙";
 
                 AppConfig config = AppConfig.Load(forzarLectura: false);
                 config.ModoOscuro = isDark;
-                config.Save();
+                if (AppConfig.ExisteArchivoConfiguracion())
+                {
+                    config.Save();
+                }
             }
         }
 

@@ -140,8 +140,8 @@ public partial class Cobro : UserControl, ILimpiarSeleccion, IManejadorEscape, I
             TicketService.GuardarCopiaDigital(sale, sale.Productos, 0m, 0m, config);
             PantallaClienteService.MostrarGraciasPorSuCompra(sale.Total, 0m, 0m);
             LimpiarEventosCarrito();
-            // Advanced only after the sale and the debtor are saved.
-            _saleNumber++;
+            // Read again only after the sale and the debtor are saved.
+            _saleNumber = VentaDB.ObtenerSiguienteId();
             RefreshSummary();
             CreditOverlay.Visibility = Visibility.Collapsed;
             ((Grid)FindName("PaymentOverlay")).Visibility = Visibility.Collapsed;
@@ -218,6 +218,7 @@ public partial class Cobro : UserControl, ILimpiarSeleccion, IManejadorEscape, I
         if (!decimal.TryParse(MovementAmountBox.Text, out var montoEfectivo) || (tipo == "Fondo" ? (montoEfectivo < 0) : (montoEfectivo <= 0)))
         {
             MovementValidationMessage.Text = tipo == "Fondo" ? "Ingresa un monto valido mayor o igual a 0." : "Ingresa un monto valido mayor a 0.";
+            ToastNotification.Show(MovementValidationMessage.Text, ToastType.Warning);
             MovementAmountBox.Focus();
             return;
         }
@@ -226,6 +227,7 @@ public partial class Cobro : UserControl, ILimpiarSeleccion, IManejadorEscape, I
         if (string.IsNullOrEmpty(concepto))
         {
             MovementValidationMessage.Text = "Debes ingresar un concepto o motivo.";
+            ToastNotification.Show(MovementValidationMessage.Text, ToastType.Warning);
             MovementConceptBox.Focus();
             return;
         }
@@ -239,6 +241,7 @@ public partial class Cobro : UserControl, ILimpiarSeleccion, IManejadorEscape, I
                 if (TurnoCajaManager.ObtenerTurnoActivo() != null)
                 {
                     MovementValidationMessage.Text = "Ya existe un turno abierto. Cierra la caja primero.";
+                    ToastNotification.Show(MovementValidationMessage.Text, ToastType.Warning);
                     return;
                 }
                 TurnoCajaManager.AbrirTurno(montoEfectivo, concepto);
@@ -248,6 +251,7 @@ public partial class Cobro : UserControl, ILimpiarSeleccion, IManejadorEscape, I
                 if (TurnoCajaManager.ObtenerTurnoActivo() == null)
                 {
                     MovementValidationMessage.Text = "Debes abrir caja (ingresar un Fondo) primero.";
+                    ToastNotification.Show(MovementValidationMessage.Text, ToastType.Warning);
                     return;
                 }
                 TurnoCajaManager.RegistrarMovimientoEfectivo(tipo, montoEfectivo, concepto);
@@ -261,6 +265,7 @@ public partial class Cobro : UserControl, ILimpiarSeleccion, IManejadorEscape, I
         catch (Exception ex)
         {
             MovementValidationMessage.Text = "Error: " + ex.Message;
+            ToastNotification.Show(MovementValidationMessage.Text, ToastType.Error);
         }
     }
 
@@ -495,7 +500,7 @@ public partial class Cobro : UserControl, ILimpiarSeleccion, IManejadorEscape, I
             }
             PantallaClienteService.MostrarGraciasPorSuCompra(sale.Total, amountReceived, change);
             LimpiarEventosCarrito();
-            _saleNumber++;
+            _saleNumber = VentaDB.ObtenerSiguienteId();
             RefreshSummary();
             ((Grid)FindName("PaymentOverlay")).Visibility = Visibility.Collapsed;
             ((TextBox)FindName("SearchBox")).Clear();

@@ -162,6 +162,7 @@ namespace Punto_de_Venta.Vistas
             try
             {
                 _catalog = ProductoDB.Load();
+                _saleNumber = VentaDB.ObtenerSiguienteId();
                 CargarPromocionesDesdeDb();
                 CargarVentasEnEsperaDesdeDb();
                 CargarProductosRapidosDesdeConfig();
