@@ -59,7 +59,7 @@ namespace Punto_de_Venta
 
             // Uses the whole catalog rather than the filtered sales, so this figure is the same
             // for every period.
-            decimal inversionTotal = _catalog.Sum(x => x.Ganancia * x.Stock);
+            decimal inversionTotal = _catalog.Sum(x => x.Costo * x.Stock);
             
             decimal ventaTotal = filteredSales.Sum(s => s.Total);
             decimal gananciaNeta = filteredSales.Sum(s => s.GananciaTotal);

@@ -385,7 +385,9 @@ namespace Punto_de_Venta
                 }
 
                 // The new charge accumulates into the original amount, e.g. 200.00 + 150.00 =
-                // 350.00.
+                // 350.00. Interest earned so far is folded in first, so the new base does not
+                // re-price it.
+                updatedDebtor.ConsolidarInteresYReiniciarPeriodo();
                 updatedDebtor.MontoOriginal += amount;
                 // Concepts are joined with "; ". The WhatsApp list and the history view both split
                 // on ';', so each merged charge shows as its own entry.
@@ -680,6 +682,7 @@ namespace Punto_de_Venta
             // Inserting at index 0 keeps Abonos newest-first. The WhatsApp {ULTIMO_ABONO} tag
             // reads Abonos[0], and the printed statement takes the first three as the latest.
             updatedDebtor.Abonos.Insert(0, abono);
+            updatedDebtor.ConsolidarInteresYReiniciarPeriodo();
             updatedDebtor.TotalAbonado += amount;
 
             // Abono atomico: se registra tambien como venta de tipo "Abono"

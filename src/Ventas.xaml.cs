@@ -833,9 +833,10 @@ namespace Punto_de_Venta
                 var productos = Punto_de_Venta.Datos.ProductoDB.Load();
                 var productosActualizados = new List<Modelos.Producto>();
 
-                // Only sales with no detail rows rebuild stock here, from the summary text matched
-                // by product name. When detail rows exist, productosActualizados stays empty.
-                if (_selectedSale.Productos.Count == 0 && !string.IsNullOrWhiteSpace(_selectedSale.ProductosResumen))
+                // Stock is rebuilt here from the summary text matched by product name. The history
+                // fills Productos from that summary too, so the lines in memory don't tell; when
+                // the sale has detail rows, CancelarVentaConStock uses those and ignores this list.
+                if (!string.IsNullOrWhiteSpace(_selectedSale.ProductosResumen))
                 {
                     var summaryItems = ParseProductSummary(_selectedSale.ProductosResumen);
                     foreach (var itemResumen in summaryItems)

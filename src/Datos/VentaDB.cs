@@ -25,7 +25,7 @@ namespace Punto_de_Venta.Datos
 
             using (var cmd = conn.CreateCommand())
             {
-                cmd.CommandText = @"SELECT Id, FechaHora, Total, PagoCon, Cambio, Estado, MetodoPago, COALESCE(PagoEfectivo, 0), COALESCE(PagoTarjeta, 0), COALESCE(PagoTransferencia, 0), CorteCajaId FROM Ventas ORDER BY Id ASC;";
+                cmd.CommandText = @"SELECT Id, FechaHora, Total, PagoCon, Cambio, Estado, MetodoPago, COALESCE(PagoEfectivo, 0), COALESCE(PagoTarjeta, 0), COALESCE(PagoTransferencia, 0), CorteCajaId, COALESCE(ProductosResumen, ''), COALESCE(CantidadTotal, 0) FROM Ventas ORDER BY Id ASC;";
                 
                 using var reader = cmd.ExecuteReader();
                 while (reader.Read())
@@ -81,6 +81,8 @@ namespace Punto_de_Venta.Datos
                         PagoEfectivo = pEfectivo,
                         PagoTarjeta = pTarjeta,
                         PagoTransferencia = pTrans,
+                        ProductosResumen = reader.GetString(11),
+                        CantidadTotal = Convert.ToDecimal(reader.GetDouble(12)),
                         Productos = new List<DetalleVenta>()
                     };
                 }
@@ -152,7 +154,8 @@ namespace Punto_de_Venta.Datos
                 // sales can come back.
                 cmd.CommandText = @"
                     SELECT Id, FechaHora, Total, PagoCon, Cambio, Estado, MetodoPago,
-                           COALESCE(PagoEfectivo, 0), COALESCE(PagoTarjeta, 0), COALESCE(PagoTransferencia, 0), CorteCajaId
+                           COALESCE(PagoEfectivo, 0), COALESCE(PagoTarjeta, 0), COALESCE(PagoTransferencia, 0), CorteCajaId,
+                           COALESCE(ProductosResumen, ''), COALESCE(CantidadTotal, 0)
                     FROM Ventas
                     WHERE (FechaHora >= @inicioIso AND FechaHora < @finIso)
                        OR (@incluirAbiertas = 1 AND Estado = 'Abierta')
@@ -222,6 +225,8 @@ namespace Punto_de_Venta.Datos
                         PagoEfectivo = pEfectivo,
                         PagoTarjeta = pTarjeta,
                         PagoTransferencia = pTrans,
+                        ProductosResumen = reader.GetString(11),
+                        CantidadTotal = Convert.ToDecimal(reader.GetDouble(12)),
                         Productos = new List<DetalleVenta>()
                     };
                 }

@@ -181,8 +181,8 @@ namespace Punto_de_Venta.Modelos
                 }
 
                 // "Unico" and unknown frequencies charge a single period regardless of elapsed
-                // time.
-                return 1;
+                // time, once: after it is folded into InteresAcumulado, no period is left.
+                return InteresAcumulado > 0 ? 0 : 1;
             }
         }
 

@@ -88,11 +88,10 @@ namespace Punto_de_Venta.Servicios
                         // With dias = 1 this covers today only; with dias = 7 it starts six days
                         // before today. Comparing on FechaHora.Date includes the whole start day.
                         var inicio = DateTime.Today.AddDays(-(dias - 1));
-                        // Only Cancelada and Abierta are excluded. Every other state counts toward
-                        // the totals, including the Abono records written by
-                        // registrar_abono_deudor.
+                        // Cancelada and Abono are excluded. Abierta counts: checkout keeps paid
+                        // sales Abierta until the shift is cut.
                         var ventas = VentaDB.Load()
-                            .Where(v => v.Estado != "Cancelada" && v.Estado != "Abierta" && v.FechaHora.Date >= inicio)
+                            .Where(v => v.Estado != "Cancelada" && v.Estado != "Abono" && v.FechaHora.Date >= inicio)
                             .ToList();
 
                         decimal totalVentas = ventas.Sum(v => v.Total);
@@ -498,6 +497,7 @@ namespace Punto_de_Venta.Servicios
                             if (!confirmarSuma)
                                 return new { exito = false, mensaje = "El usuario cancelo la operacion." };
 
+                            existente.ConsolidarInteresYReiniciarPeriodo();
                             existente.MontoOriginal = nuevoMonto;
                             // Concepts accumulate rather than replace, so "Fiado" plus "Refresco"
                             // becomes "Fiado; Refresco".
@@ -774,6 +774,7 @@ namespace Punto_de_Venta.Servicios
                             Fecha = DateTime.Now,
                             Monto = monto
                         });
+                        targetRecargado.ConsolidarInteresYReiniciarPeriodo();
                         targetRecargado.TotalAbonado += monto;
 
                         // Currency text in the description always uses es-MX, whatever the thread

@@ -56,6 +56,7 @@ public partial class Cobro : UserControl, ILimpiarSeleccion, IManejadorEscape, I
                     DebtorNameBox.Focus();
                     return;
                 }
+                debtor.ConsolidarInteresYReiniciarPeriodo();
                 debtor.MontoOriginal += total;
                 debtor.Concepto += $" | {DateTime.Now:dd/MM}: {cartSummary}";
                 targetDebtor = debtor;

@@ -138,7 +138,8 @@ public class NucleoTests : BaseDatosTemporal
         using (var conn = DatabaseHelper.GetConnection())
         using (var cmd = conn.CreateCommand())
         {
-            cmd.CommandText = "CREATE TABLE Ventas (Id INTEGER PRIMARY KEY, FechaHora TEXT NOT NULL, Total REAL NOT NULL, PagoCon REAL NOT NULL, Cambio REAL NOT NULL); INSERT INTO Ventas VALUES (1, '2024-01-01T10:00:00', 99, 100, 1);";
+            // An older version kept a sale's products only as a summary, with no detail rows.
+            cmd.CommandText = "CREATE TABLE Ventas (Id INTEGER PRIMARY KEY, FechaHora TEXT NOT NULL, Total REAL NOT NULL, PagoCon REAL NOT NULL, Cambio REAL NOT NULL, ProductosResumen TEXT, CantidadTotal REAL); INSERT INTO Ventas VALUES (1, '2024-01-01T10:00:00', 99, 100, 1, 'Leche x3', 3);";
             cmd.ExecuteNonQuery();
         }
         DatabaseHelper.InicializarBaseDeDatos();
@@ -147,6 +148,9 @@ public class NucleoTests : BaseDatosTemporal
         Assert.Equal(99m, venta.Total);
         Assert.Equal("Efectivo", venta.MetodoPago);
         Assert.Equal("Completada", venta.Estado);
+        Assert.Equal(("Leche x3", 3m), (venta.ProductosResumen, venta.CantidadTotal));
+        var delDia = VentaDB.LoadPorRangoFechas(new DateTime(2024, 1, 1), new DateTime(2024, 1, 1)).Single();
+        Assert.Equal(("Leche x3", 3m), (delDia.ProductosResumen, delDia.CantidadTotal));
     }
 
     [Fact]

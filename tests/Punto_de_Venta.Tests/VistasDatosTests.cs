@@ -63,6 +63,24 @@ public class VistasDatosTests : BaseDatosTemporal
         Assert.Equal((60m, 0), (semanal.InteresAcumulado, semanal.PeriodosInteresTranscurridos));
     }
 
+    /// <summary>A payment folds the earned interest in first (as Prestamos does), so it lowers the balance by itself only.</summary>
+    [Fact]
+    public void AbonoNoRevaluaElInteresGanadoYElUnicoSeCobraUnaVez()
+    {
+        var deudor = new Deudor { Nombre = "Ana", MontoOriginal = 1000m, TieneInteres = true, PorcentajeInteres = 10m, TipoInteres = "PorcentajeSaldo", FrecuenciaInteres = "Mensual", FechaInicioInteres = DateTime.Now.AddMonths(-2).AddDays(-1) };
+        Assert.Equal(1200m, deudor.SaldoRestante);
+        deudor.ConsolidarInteresYReiniciarPeriodo();
+        deudor.TotalAbonado += 600m;
+        PrestamoDB.Save(new[] { deudor });
+        Assert.Equal(600m, PrestamoDB.Load().Single().SaldoRestante);
+
+        var unico = new Deudor { MontoOriginal = 1000m, TieneInteres = true, PorcentajeInteres = 10m, TipoInteres = "PorcentajeSaldo", FrecuenciaInteres = "Unico" };
+        unico.ConsolidarInteresYReiniciarPeriodo();
+        unico.PorcentajeInteres = 5m;
+        unico.ConsolidarInteresYReiniciarPeriodo();
+        Assert.Equal(1100m, unico.SaldoRestante);
+    }
+
     [Fact]
     public void PromocionSeGuardaActivaDesactivaBorraYVence()
     {
