@@ -12,8 +12,6 @@ namespace Punto_de_Venta
     /// </summary>
     public class ToastNotification : Window
     {
-        private static readonly List<ToastNotification> Abiertas = new();
-
         private ToastNotification(string mensaje, ToastType tipo)
         {
             WindowStyle = WindowStyle.None;
@@ -37,8 +35,6 @@ namespace Punto_de_Venta
                 MaxWidth = 420,
                 Child = new TextBlock { Text = mensaje, Foreground = Brushes.White, FontSize = 14, TextWrapping = TextWrapping.Wrap },
             };
-            MouseLeftButtonDown += (_, _) => Close();
-            Closed += (_, _) => { Abiertas.Remove(this); Reubicar(); };
         }
 
         public static void Show(string mensaje, ToastType tipo)
@@ -52,29 +48,14 @@ namespace Punto_de_Venta
             }
 
             var toast = new ToastNotification(mensaje, tipo);
-            Abiertas.Add(toast);
             toast.Show();
-            Reubicar();
-            if (tipo == ToastType.Error || tipo == ToastType.Warning)
-                ReproducirSonidoAlerta();
+            var area = SystemParameters.WorkArea;
+            toast.Left = area.Right - toast.ActualWidth - 12;
+            toast.Top = area.Bottom - toast.ActualHeight - 12;
 
             var temporizador = new DispatcherTimer { Interval = TimeSpan.FromSeconds(tipo == ToastType.Error ? 5 : 3) };
             temporizador.Tick += (_, _) => { temporizador.Stop(); toast.Close(); };
             temporizador.Start();
-        }
-
-        /// <summary>Stacks the open toasts upwards from the bottom-right corner, newest at the bottom.</summary>
-        private static void Reubicar()
-        {
-            var area = SystemParameters.WorkArea;
-            double abajo = area.Bottom - 12;
-            for (int i = Abiertas.Count - 1; i >= 0; i--)
-            {
-                var t = Abiertas[i];
-                t.Left = area.Right - t.ActualWidth - 12;
-                t.Top = abajo - t.ActualHeight;
-                abajo = t.Top - 8;
-            }
         }
 
         public static void ReproducirSonidoAlerta()

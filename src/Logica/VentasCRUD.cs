@@ -28,26 +28,6 @@ namespace Punto_de_Venta.Logica
             }
         }
 
-        /// <summary>Devuelve el id generado de la venta.</summary>
-        public int agregar(Venta venta)
-        {
-            using (var context = new PostgresSQLContext())
-            {
-                context.Ventas.Add(venta);
-                context.SaveChanges();
-                return venta.IdVenta;
-            }
-        }
-
-        public bool agregar_detalles_venta(DetalleVenta detalle)
-        {
-            using (var context = new PostgresSQLContext())
-            {
-                context.DetallesVenta.Add(detalle);
-                return context.SaveChanges() > 0;
-            }
-        }
-
         public List<Venta> listar_venta_2_fechas(DateTime inicio, DateTime fin)
         {
             DateTime desde = inicio.Date, hasta = fin.Date.AddDays(1);

@@ -69,21 +69,6 @@ public static class ImportarExportarService
     private static readonly string[] ColumnasProducto =
         { "Codigo", "Nombre", "Categoria", "Costo", "Precio", "Ganancia", "Stock", "StockMinimo", "SeVendePorPeso", "PedirCantidadAlCobrar" };
 
-    /// <summary>Header spellings accepted for each product column (compared without accents, spaces or case).</summary>
-    private static readonly Dictionary<string, string[]> Sinonimos = new()
-    {
-        ["Codigo"] = new[] { "codigo", "codigodebarras", "sku", "barcode", "clave" },
-        ["Nombre"] = new[] { "nombre", "producto", "descripcion", "articulo" },
-        ["Categoria"] = new[] { "categoria", "departamento", "familia" },
-        ["Costo"] = new[] { "costo", "preciocompra", "preciodecompra" },
-        ["Precio"] = new[] { "precio", "precioventa", "preciodeventa", "precioventapublico" },
-        ["Ganancia"] = new[] { "ganancia", "utilidad" },
-        ["Stock"] = new[] { "stock", "existencia", "existencias", "inventario", "cantidad" },
-        ["StockMinimo"] = new[] { "stockminimo", "minimo", "existenciaminima" },
-        ["SeVendePorPeso"] = new[] { "sevendeporpeso", "porpeso", "granel" },
-        ["PedirCantidadAlCobrar"] = new[] { "pedircantidadalcobrar", "pedircantidad" },
-    };
-
     // ── Template ──
 
     private static readonly object[] FilaEjemplo = { "7501000000017", "Refresco 600 ml", "Bebidas", 12.5m, 18m, 5.5m, 24m, 5m, "No", "No" };
@@ -114,12 +99,10 @@ public static class ImportarExportarService
             .Select(c => hoja.Cell(r.RowNumber(), c).GetFormattedString().Trim()).ToList()).ToList();
     }
 
-    /// <summary>Quoted fields may hold the separator, quotes ("") and line breaks; ';' is taken when the header has more of it than ','.</summary>
+    /// <summary>Quoted fields may hold the separator, quotes ("") and line breaks.</summary>
     private static List<List<string>> LeerCsv(string path)
     {
         var texto = File.ReadAllText(path, Encoding.UTF8);
-        var primeraLinea = texto.Split('\n')[0];
-        char separador = primeraLinea.Count(c => c == ';') > primeraLinea.Count(c => c == ',') ? ';' : ',';
         var filas = new List<List<string>>();
         var fila = new List<string>();
         var campo = new StringBuilder();
@@ -134,7 +117,7 @@ public static class ImportarExportarService
                 else campo.Append(c);
             }
             else if (c == '"') enComillas = true;
-            else if (c == separador) { fila.Add(campo.ToString().Trim()); campo.Clear(); }
+            else if (c == ',') { fila.Add(campo.ToString().Trim()); campo.Clear(); }
             else if (c == '\n')
             {
                 fila.Add(campo.ToString().Trim()); campo.Clear();
@@ -192,7 +175,7 @@ public static class ImportarExportarService
         }
 
         var encabezado = filas[0].Select(Clave).ToList();
-        var indices = Sinonimos.ToDictionary(s => s.Key, s => encabezado.FindIndex(h => s.Value.Contains(h)));
+        var indices = ColumnasProducto.ToDictionary(c => c, c => encabezado.IndexOf(Clave(c)));
         if (indices["Nombre"] < 0)
         {
             resultado.Errores.Add("No se encontro la columna 'Nombre' en el encabezado. Usa la plantilla de productos.");

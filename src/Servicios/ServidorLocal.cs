@@ -128,9 +128,6 @@ public class ServidorLocal
 
         app.MapGet("/api/productos", (string? q) => Results.Json(ProductoDB.BuscarListaMovil(q ?? string.Empty).Select(Resumen)));
 
-        app.MapGet("/api/producto", (string codigo) =>
-            ProductoDB.BuscarPorCodigoOId(codigo) is Producto p ? Results.Json(Resumen(p)) : Results.NotFound(new { error = "Producto no encontrado" }));
-
         // Sets or adds stock; a result below zero is stored as zero.
         app.MapPost("/api/stock", (SolicitudStock s) =>
         {
@@ -159,33 +156,14 @@ public class ServidorLocal
             var codigo = s.Codigo?.Trim() ?? string.Empty;
             if (codigo.Length > 0 && ProductoDB.ExisteCodigo(codigo))
                 return Results.Conflict(new { error = $"El codigo '{codigo}' ya existe" });
-            if (HayInterfaz && VentanaAbierta())
-            {
-                bool creado = CrearEnInventario(codigo, s);
-                return creado ? Results.Json(new { creado }) : Results.UnprocessableEntity(new { error = "El inventario no acepto el producto" });
-            }
-            if (!LicenciaService.EsPremium() && ProductoDB.Load().Count >= ImportarExportarService.LimiteProductosFree)
-                return Results.UnprocessableEntity(new { error = "Limite de 400 productos de la version gratuita" });
-            var nuevo = new Producto
-            {
-                Id = ProductoDB.ObtenerSiguienteId(),
-                Codigo = codigo,
-                Nombre = s.Nombre.Trim(),
-                Categoria = string.IsNullOrWhiteSpace(s.Categoria) ? "General" : s.Categoria.Trim(),
-                Precio = s.Precio,
-                Costo = s.Costo,
-                Ganancia = Math.Max(0, s.Precio - s.Costo),
-                Stock = s.Stock,
-            };
-            ProductoDB.Save(new[] { nuevo });
-            return Results.Json(new { creado = true, nuevo.Id });
+            // New products go only through the inventory of the open window.
+            bool creado = HayInterfaz && CrearEnInventario(codigo, s);
+            return creado ? Results.Json(new { creado }) : Results.UnprocessableEntity(new { error = "El inventario no acepto el producto" });
         });
     }
 
     // The hand-over to the window. Only these methods name WPF types, so the routes run
     // without them where WPF is absent.
-
-    private static bool VentanaAbierta() => MainWindow.InstanciaActual != null;
 
     private static void AvisarStock(string codigo, decimal stock, string nombre, decimal cantidad, bool sumar) =>
         EnVentana(v => v.ActualizarStockDesdeMovil(codigo, stock, nombre, cantidad, sumar));
@@ -200,7 +178,7 @@ public class ServidorLocal
         return creado;
     }
 
-    /// <summary>Runs on the window's UI thread and waits for it.</summary>
+    /// <summary>Runs on the window's UI thread and waits for it; with no window open it does nothing.</summary>
     private static void EnVentana(Action<MainWindow> accion)
     {
         var ventana = MainWindow.InstanciaActual;

@@ -111,7 +111,6 @@ namespace Google.Apis.Drive.v3
             }
 
             public string Fields { get; set; }
-            public File ResponseBody { get; private set; }
             public event Action<IUploadProgress> ProgressChanged;
 
             public async Task<IUploadProgress> UploadAsync(CancellationToken ct = default)
@@ -128,7 +127,7 @@ namespace Google.Apis.Drive.v3
                     using var multiparte = new MultipartContent("related") { Json(_cuerpo), datos };
                     var url = DriveService.ApiSubida + "files?" + Consulta(("uploadType", "multipart"), ("fields", Fields));
                     using var respuesta = await _servicio.HttpClient.PostAsync(url, multiparte, ct).ConfigureAwait(false);
-                    ResponseBody = JsonConvert.DeserializeObject<File>(await DriveService.LeerRespuestaAsync(respuesta, ct).ConfigureAwait(false));
+                    await DriveService.LeerRespuestaAsync(respuesta, ct).ConfigureAwait(false);
                     var final = new Progreso(UploadStatus.Completed, enviados, null);
                     ProgressChanged?.Invoke(final);
                     return final;

@@ -15,7 +15,6 @@ namespace LiveCharts
 
     public class ChartValues<T> : ObservableCollection<T>
     {
-        public ChartValues() { }
         public ChartValues(IEnumerable<T> values) : base(values) { }
     }
 

@@ -28,13 +28,6 @@ namespace QuestPDF.Fluent
             GeneratePdf(flujo);
         }
 
-        public byte[] GeneratePdf()
-        {
-            using var flujo = new MemoryStream();
-            GeneratePdf(flujo);
-            return flujo.ToArray();
-        }
-
         /// <summary>
         /// Lays every page out first, so the page count is known, then draws. Content flows over as
         /// many pages as it needs; header and footer are drawn on each.
@@ -102,8 +95,6 @@ namespace QuestPDF.Fluent
         public void Margin(float value, Unit unit = Unit.Point) => Margen = value * unit switch
         {
             Unit.Centimetre => 72 / 2.54,
-            Unit.Millimetre => 72 / 25.4,
-            Unit.Inch => 72,
             _ => 1,
         };
 
@@ -268,9 +259,6 @@ namespace QuestPDF.Fluent
         public void Span(string text) => Bloque.Tramos.Add(new Tramo { Texto = text ?? string.Empty });
         public void CurrentPageNumber() => Bloque.Tramos.Add(new Tramo { Dinamico = c => c.Pagina.ToString() });
         public void TotalPages() => Bloque.Tramos.Add(new Tramo { Dinamico = c => c.TotalPaginas.ToString() });
-        public void AlignRight() => Bloque.Alineacion = Alineacion.Fin;
-        public void AlignCenter() => Bloque.Alineacion = Alineacion.Centro;
-        public void DefaultTextStyle(Func<TextStyle, TextStyle> handler) => Bloque.Estilo = handler(Bloque.Estilo);
     }
 
     public sealed class LineDescriptor
@@ -295,17 +283,12 @@ namespace QuestPDF.Fluent
         public static IContainer Padding(this IContainer c, float value) =>
             Envolver(c, new Relleno { Arriba = value, Abajo = value, Izquierda = value, Derecha = value });
         public static IContainer PaddingVertical(this IContainer c, float value) => Envolver(c, new Relleno { Arriba = value, Abajo = value });
-        public static IContainer PaddingHorizontal(this IContainer c, float value) => Envolver(c, new Relleno { Izquierda = value, Derecha = value });
         public static IContainer PaddingTop(this IContainer c, float value) => Envolver(c, new Relleno { Arriba = value });
         public static IContainer PaddingBottom(this IContainer c, float value) => Envolver(c, new Relleno { Abajo = value });
         public static IContainer PaddingLeft(this IContainer c, float value) => Envolver(c, new Relleno { Izquierda = value });
-        public static IContainer PaddingRight(this IContainer c, float value) => Envolver(c, new Relleno { Derecha = value });
 
         public static IContainer Background(this IContainer c, Color color) => Envolver(c, new Fondo { Color = color });
         public static IContainer BorderBottom(this IContainer c, float value) => Envolver(c, new Borde { Abajo = value });
-        public static IContainer BorderTop(this IContainer c, float value) => Envolver(c, new Borde { Arriba = value });
-        public static IContainer Border(this IContainer c, float value) =>
-            Envolver(c, new Borde { Arriba = value, Abajo = value, Izquierda = value, Derecha = value });
 
         /// <summary>Colours the border just set; on anything else it adds a border of no width.</summary>
         public static IContainer BorderColor(this IContainer c, Color color)
@@ -320,7 +303,6 @@ namespace QuestPDF.Fluent
 
         public static IContainer AlignRight(this IContainer c) => Envolver(c, new Alinear { Horizontal = Alineacion.Fin });
         public static IContainer AlignCenter(this IContainer c) => Envolver(c, new Alinear { Horizontal = Alineacion.Centro });
-        public static IContainer AlignLeft(this IContainer c) => Envolver(c, new Alinear { Horizontal = Alineacion.Inicio });
         public static IContainer Height(this IContainer c, float value) => Envolver(c, new AltoFijo { Alto = value });
 
         public static ITableCellContainer ColumnSpan(this ITableCellContainer c, uint value)

@@ -16,13 +16,11 @@ namespace QuestPDF.Helpers
         }
 
         public PageSize Landscape() => new(Math.Max(Width, Height), Math.Min(Width, Height));
-        public PageSize Portrait() => new(Math.Min(Width, Height), Math.Max(Width, Height));
     }
 
     public static class PageSizes
     {
         public static PageSize A4 => new(595.4f, 841.9f);
-        public static PageSize Letter => new(612f, 792f);
     }
 
     /// <summary>Material Design shades.</summary>

@@ -16,9 +16,9 @@ namespace QuestPDF
 
 namespace QuestPDF.Infrastructure
 {
-    public enum LicenseType { Community, Professional, Enterprise }
+    public enum LicenseType { Community }
 
-    public enum Unit { Point, Centimetre, Millimetre, Inch }
+    public enum Unit { Point, Centimetre }
 
     /// <summary>An sRGB colour, written and read as "#RRGGBB" or "#AARRGGBB".</summary>
     public readonly struct Color

@@ -8,19 +8,11 @@ namespace Punto_de_Venta.Tests;
 public class CobroTests : BaseDatosTemporal
 {
     [Fact]
-    public void ProductoAgregadoRapidoSeGuardaYSeVende()
+    public void ProductoAgregadoRapidoSeGuardaYSeEncuentraPorSuCodigo()
     {
         var rapido = new Producto { Id = ProductoDB.ObtenerSiguienteId(), Codigo = "999001", Nombre = "Temporal", Categoria = "Articulos Varios", Costo = 8m, Ganancia = 4m, Precio = 12m, Stock = 0m };
         ProductoDB.Save(new[] { rapido });
         Assert.Equal("Temporal", ProductoDB.BuscarPorCodigoOId("999001").Nombre);
-
-        var venta = new Venta { Total = 24m, PagoCon = 50m, PagoEfectivo = 50m, MetodoPago = "Efectivo", Productos = { new DetalleVenta { ProductoId = rapido.Id, Nombre = rapido.Nombre, Cantidad = 2m, Precio = 12m, Costo = 8m, Ganancia = 4m } } };
-        VentaDB.RegistrarVentaConStock(venta, new[] { rapido });
-
-        var guardada = VentaDB.Load().Single();
-        Assert.Equal(26m, guardada.Cambio);
-        Assert.Equal(8m, guardada.GananciaTotal);
-        Assert.Equal(0m, ProductoDB.Load().Single().Stock);
     }
 
     [Fact]

@@ -35,13 +35,13 @@ public class ImportarExportarTests : BaseDatosTemporal
         var ruta = Ruta("lista.csv");
         File.WriteAllLines(ruta, new[]
         {
-            "Código;Descripción;Precio;Costo;Existencia",
-            "100;Azucar;\"32,50\";21;6",
-            "200;Frijol;25;18;10",
-            "200;Frijol repetido;25;18;10",
-            ";Sin precio;0;0;1",
-            "300;Arroz;caro;10;1",
-            ";;;;",
+            "Código,NOMBRE,Precio,Costo,Stock",
+            "100,Azucar,\"32,50\",21,6",
+            "200,Frijol,25,18,10",
+            "200,Frijol repetido,25,18,10",
+            ",Sin precio,0,0,1",
+            "300,Arroz,caro,10,1",
+            ",,,,",
         });
         return ruta;
     }

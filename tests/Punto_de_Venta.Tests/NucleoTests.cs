@@ -31,6 +31,7 @@ public class NucleoTests : BaseDatosTemporal
         Assert.Equal(40m, guardada.PagoEfectivo);
         Assert.Equal(20m, guardada.PagoTarjeta);
         Assert.Single(guardada.Productos);
+        Assert.Equal(30m, guardada.GananciaTotal);
     }
 
     [Fact]

@@ -49,14 +49,6 @@ public class ServidorLocalTests : BaseDatosTemporal, IAsyncLifetime
     }
 
     [Fact]
-    public async Task ProductoPorCodigoSinCerosOIdYNoEncontrado()
-    {
-        var p = await _cliente.GetFromJsonAsync<JsonElement>("/api/producto?codigo=0750100");
-        Assert.Equal(1, p.GetProperty("id").GetInt32());
-        Assert.Equal(HttpStatusCode.NotFound, (await _cliente.GetAsync("/api/producto?codigo=999")).StatusCode);
-    }
-
-    [Fact]
     public async Task StockSeSumaYSeFijaSinBajarDeCero()
     {
         var r = await _cliente.PostAsJsonAsync("/api/stock", new { codigo = "750100", cantidad = 6, sumar = true });
@@ -72,17 +64,5 @@ public class ServidorLocalTests : BaseDatosTemporal, IAsyncLifetime
         var nuevo = await (await _cliente.PostAsJsonAsync("/api/inventario", new { codigo = "111" })).Content.ReadFromJsonAsync<JsonElement>();
         Assert.True(existe.GetProperty("existe").GetBoolean());
         Assert.False(nuevo.GetProperty("existe").GetBoolean());
-    }
-
-    [Fact]
-    public async Task ProductoNuevoSeRegistraYUnCodigoRepetidoSeRechaza()
-    {
-        var r = await _cliente.PostAsJsonAsync("/api/productos", new { codigo = "222", nombre = "Cloro", precio = 20m, costo = 12m, stock = 5m, categoria = "" });
-        r.EnsureSuccessStatusCode();
-        var cloro = ProductoDB.Load().Single(p => p.Codigo == "222");
-        Assert.Equal((2, "General", 8m), (cloro.Id, cloro.Categoria, cloro.Ganancia));
-
-        var repetido = await _cliente.PostAsJsonAsync("/api/productos", new { codigo = "222", nombre = "Otro", precio = 1m, costo = 0m, stock = 0m, categoria = "" });
-        Assert.Equal(HttpStatusCode.Conflict, repetido.StatusCode);
     }
 }

@@ -94,7 +94,6 @@ public class VistasDatosTests : BaseDatosTemporal
 
         var vencida = new Promocion { Nombre = "Ayer", Tipo = TipoPromocion.Mayoreo, ProductoIdPrincipal = 2, CantidadMinima = 3, PrecioEspecial = 9m, FechaFin = DateTime.Today.AddDays(-1) };
         PromocionDbStore.Save(vencida, out _);
-        PromocionDbStore.LoadAll();
         Assert.False(PromocionDbStore.LoadAll().Single(p => p.Nombre == "Ayer").Activa);
 
         Assert.True(PromocionDbStore.Delete(promo.Id));
