@@ -1330,6 +1330,19 @@ namespace Punto_de_Venta
         {
         }
 
+        /// <summary>Copies the form's customer-second-screen check and mode into _config.</summary>
+        private void CopiarSegundaPantallaAConfig()
+        {
+            if (ChkSegundaPantalla != null)
+            {
+                _config.SegundaPantallaHabilitada = ChkSegundaPantalla.IsChecked == true;
+            }
+            if (CmbModoSegundaPantalla?.SelectedItem is ComboBoxItem modoSegundaPantallaItem && modoSegundaPantallaItem.Tag != null)
+            {
+                _config.SegundaPantallaModo = modoSegundaPantallaItem.Tag.ToString() ?? "CobroCliente";
+            }
+        }
+
         private void OnSegundaPantallaEstadoCambiado()
         {
             // The service event may be raised off the UI thread. InvokeAsync moves the label
@@ -1541,14 +1554,7 @@ namespace Punto_de_Venta
                     }
                 }
 
-                if (ChkSegundaPantalla != null)
-                {
-                    _config.SegundaPantallaHabilitada = ChkSegundaPantalla.IsChecked == true;
-                }
-                if (CmbModoSegundaPantalla?.SelectedItem is ComboBoxItem modoSegundaPantallaItem && modoSegundaPantallaItem.Tag != null)
-                {
-                    _config.SegundaPantallaModo = modoSegundaPantallaItem.Tag.ToString() ?? "CobroCliente";
-                }
+                CopiarSegundaPantallaAConfig();
 
                 _config.Save();
 
@@ -1634,14 +1640,7 @@ namespace Punto_de_Venta
                 _config.GeminiModelo = geminiModelItem.Tag.ToString() ?? "gemini-3.5-flash-lite";
             }
 
-            if (ChkSegundaPantalla != null)
-            {
-                _config.SegundaPantallaHabilitada = ChkSegundaPantalla.IsChecked == true;
-            }
-            if (CmbModoSegundaPantalla?.SelectedItem is ComboBoxItem modoSegundaPantallaItem && modoSegundaPantallaItem.Tag != null)
-            {
-                _config.SegundaPantallaModo = modoSegundaPantallaItem.Tag.ToString() ?? "CobroCliente";
-            }
+            CopiarSegundaPantallaAConfig();
 
             // Guardar configuraciones temporales en disco para que el Agente de IA las lea
             // de forma asíncrona en tiempo real sin tener que volver a entrar.
