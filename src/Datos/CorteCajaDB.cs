@@ -45,9 +45,9 @@ namespace Punto_de_Venta.Datos
                 DateTime fdt = DateTime.MinValue;
                 // TryParse resets the out value to MinValue on failure. If neither the invariant
                 // nor the es-MX parse succeeds, the opening time is DateTime.MinValue.
-                if (!DateTime.TryParse(fechaStr, CultureInfo.InvariantCulture, DateTimeStyles.None, out fdt))
+                if (!DateTime.TryParse(fechaStr, CultureInfo.GetCultureInfo("es-MX"), DateTimeStyles.None, out fdt))
                 {
-                    DateTime.TryParse(fechaStr, CultureInfo.GetCultureInfo("es-MX"), DateTimeStyles.None, out fdt);
+                    DateTime.TryParse(fechaStr, CultureInfo.InvariantCulture, DateTimeStyles.None, out fdt);
                 }
 
                 DateTime? fcdt = null;
@@ -122,9 +122,9 @@ namespace Punto_de_Venta.Datos
                 string estado = reader.IsDBNull(9) ? "Cerrado" : reader.GetString(9);
 
                 DateTime fdt = DateTime.MinValue;
-                if (!DateTime.TryParse(fechaStr, CultureInfo.InvariantCulture, DateTimeStyles.None, out fdt))
+                if (!DateTime.TryParse(fechaStr, CultureInfo.GetCultureInfo("es-MX"), DateTimeStyles.None, out fdt))
                 {
-                    DateTime.TryParse(fechaStr, CultureInfo.GetCultureInfo("es-MX"), DateTimeStyles.None, out fdt);
+                    DateTime.TryParse(fechaStr, CultureInfo.InvariantCulture, DateTimeStyles.None, out fdt);
                 }
 
                 // This re-applies the range to every fetched row, so non-ISO rows outside the
