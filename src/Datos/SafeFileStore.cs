@@ -47,7 +47,10 @@ namespace Punto_de_Venta.Datos
                         // succeeds.
                         File.Replace(tempFile, destinationPath, backupFile, ignoreMetadataErrors: true);
                         // Si Replace funciona, eliminamos backup si todo fue bien
-                        if (File.Exists(backupFile)) File.Delete(backupFile);
+                        // Si el backup no se puede borrar, el destino ya tiene el contenido nuevo
+                        try { if (File.Exists(backupFile)) File.Delete(backupFile); }
+                        catch (IOException) { }
+                        catch (UnauthorizedAccessException) { }
                     }
                     catch
                     {
