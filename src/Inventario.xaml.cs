@@ -24,6 +24,7 @@ namespace Punto_de_Venta
         private bool _isUpdatingForm;
         private string _currentStockFilter = "All"; // "All", "Low", "Out"
         private bool _primeraVisibilidad = true;
+        private bool _lotesLoadFailed;
 
         public Inventario()
         {
@@ -58,10 +59,15 @@ namespace Punto_de_Venta
 
             try
             {
-                // If batches fail to load, the list is simply empty. No message is shown.
+                // If batches fail to load, the list stays empty, a message is shown and saving
+                // batches is refused so the stored ones are not overwritten.
                 foreach (var l in LoteDB.Load()) Lotes.Add(l);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                _lotesLoadFailed = true;
+                ToastNotification.Show("Error al cargar lotes: " + ex.Message, ToastType.Error);
+            }
 
             // These Checked handlers are attached in code, not XAML. Each one unchecks the other
             // two options.
@@ -239,9 +245,9 @@ namespace Punto_de_Venta
                 BtnEnlaceRapido_Click(null!, null!);
                 e.Handled = true;
             }
-            else if (e.Key == System.Windows.Input.Key.F && ((System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Control) == System.Windows.Input.ModifierKeys.Control || (System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Shift) == System.Windows.Input.ModifierKeys.Shift))
+            else if (e.Key == System.Windows.Input.Key.F && (System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Control) == System.Windows.Input.ModifierKeys.Control)
             {
-                // Ctrl+F or Shift+F switches between the search box and the code box.
+                // Ctrl+F switches between the search box and the code box.
                 if (SearchBox.IsFocused) FocusCodeBox();
                 else SearchBox.Focus();
                 e.Handled = true;
@@ -304,6 +310,7 @@ namespace Punto_de_Venta
             if (!CanWrite()) return;
 
             var productosAfectados = new System.Collections.Generic.List<Producto>();
+            var cantidadesAgregadas = new System.Collections.Generic.List<decimal>();
             foreach (var item in lote.Articulos)
             {
                 // A batch item matches a product by code, ignoring case, or by its invariant Id
@@ -316,6 +323,7 @@ namespace Punto_de_Venta
                     // affected products.
                     prod.Stock += item.Cantidad;
                     productosAfectados.Add(prod);
+                    cantidadesAgregadas.Add(item.Cantidad);
                 }
             }
 
@@ -327,6 +335,11 @@ namespace Punto_de_Venta
                     ProductsView.Refresh();
                     ToastNotification.Show($"Lote ingresado. Se actualizo el stock de {afectados} articulos.", ToastType.Success);
                     CloseLotesModal_Click(null!, null!);
+                }
+                else
+                {
+                    for (int i = 0; i < productosAfectados.Count; i++)
+                        productosAfectados[i].Stock -= cantidadesAgregadas[i];
                 }
             }
             else
@@ -454,6 +467,12 @@ namespace Punto_de_Venta
                 Proveedor = NuevoLoteProveedorBox.Text.Trim(),
                 Articulos = NuevoLoteItems.ToList()
             };
+
+            if (_lotesLoadFailed)
+            {
+                ToastNotification.Show("Los lotes guardados no estan disponibles para escritura", ToastType.Error);
+                return;
+            }
 
             Lotes.Add(nuevo);
             try
