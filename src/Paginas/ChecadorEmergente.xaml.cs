@@ -28,8 +28,8 @@ namespace Punto_de_Venta.Paginas
         {
             if (e.Key == Key.Return)
             {
-                // If no product matches, the previous product's name, price and description stay
-                // on screen; only the code box is cleared.
+                // If no product matches, the previous product's name, price and description are
+                // cleared, and so is the code box.
                 Producto producto = productoCRUD.buscar_producto_codigo(tb_codigo_barras.Text.Trim());
                 if (producto != null) {
                     nombre_producto.Text = producto.Nombre;
@@ -37,6 +37,10 @@ namespace Punto_de_Venta.Paginas
                     // The price is always formatted with the es-PE culture, whatever the machine's
                     // culture is, so the decimal separator does not depend on Windows settings.
                     precio_producto.Text = "$"+ producto.PrecioVenta.ToString("0.00", new CultureInfo("es-PE"));
+                } else {
+                    nombre_producto.Text = "";
+                    descripcion_producto.Text = "";
+                    precio_producto.Text = "";
                 }
                 // Clearing the box and refocusing it lets the next scan go in straight away,
                 // without a click.
