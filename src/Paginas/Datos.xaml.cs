@@ -41,12 +41,12 @@ namespace Punto_de_Venta.Paginas
         public int id_tienda { get; set; }
 
         /// <summary>
-        /// An empty opening cash box stores 500; any other text goes through Convert.ToDecimal with
-        /// the current culture, so text it cannot parse throws here.
+        /// An empty opening cash box stores 500; any other text is parsed with the current culture,
+        /// and text that does not parse keeps the stored value.
         /// </summary>
         private void cargar_configuracion_global()
         {
-            Properties.Settings.Default._dinero_base = tb_dinero_base.Text.Trim().Equals("") ? Convert.ToDecimal(500) : Convert.ToDecimal(tb_dinero_base.Text.Trim());
+            Properties.Settings.Default._dinero_base = tb_dinero_base.Text.Trim().Equals("") ? Convert.ToDecimal(500) : decimal.TryParse(tb_dinero_base.Text.Trim(), out decimal dineroBase) ? dineroBase : Properties.Settings.Default._dinero_base;
             Properties.Settings.Default.s_nombre_tienda = tb_nombre.Text.Trim();
             Properties.Settings.Default.s_rfc = tb_rfc.Text.Trim();
             Properties.Settings.Default.Save();
@@ -138,7 +138,7 @@ namespace Punto_de_Venta.Paginas
             {
                 // The opening cash value is parsed here but never stored; it is stored only by
                 // cargar_configuracion_global.
-                decimal respaldo = Convert.ToDecimal(tb_dinero_base.Text.Trim());                
+                decimal.TryParse(tb_dinero_base.Text.Trim(), out decimal respaldo);
             }
             else
             {
