@@ -80,9 +80,9 @@ namespace Punto_de_Venta.Paginas
             e.Handled = regex.IsMatch(e.Text);
         }
         /// <summary>
-        /// Adds a product's line on top of the current series without clearing them. Each call also
-        /// appends that product's days to Labels, so after several products the labels repeat and
-        /// no longer match the points one to one.
+        /// Adds a product's line on top of the current series without clearing them. Each call adds
+        /// only the product's days missing from Labels and plots each point at its day's label, with
+        /// zero on days without sales of that product.
         /// </summary>
         private void linea_totales_prod(string nombre)
         {
@@ -92,12 +92,13 @@ namespace Punto_de_Venta.Paginas
 
             foreach (GananciasDiariasPorProducto venta in linea_ventas_producto)
             {
-                Labels.Add(venta.Dia);
+                if (!Labels.Contains(venta.Dia))
+                    Labels.Add(venta.Dia);
                 lst_ventas.Add(venta.Subtotal_Venta);
                 lst_cantidad_vendida.Add(venta.Cantidad_Vendida);
             }
 
-            var lst = lst_ventas.ToList();
+            var lst = Labels.Select(dia => linea_ventas_producto.Where(v => v.Dia == dia).Sum(v => v.Subtotal_Venta)).ToList();
             _SeriesCollectionLINE.Add(new LineSeries
             {
                 Title = nombre+": ",
