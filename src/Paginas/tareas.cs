@@ -525,12 +525,12 @@ namespace Punto_de_Venta.Paginas
         {
             if (e.Key == Key.Return)
             {
-                if (!tb_actualiza_cantidad.Text.Trim().Equals(""))
+                if (decimal.TryParse(tb_actualiza_cantidad.Text, out decimal nueva_cantidad))
                 {
                     // cant is the difference between the entered quantity and the current one, and
-                    // a difference of zero skips the refresh. Convert.ToDecimal parses with the
-                    // current culture and throws on text such as "." alone.
-                    decimal cant = (Convert.ToDecimal(tb_actualiza_cantidad.Text) - prod_ticket.ElementAt(fila).Cantidad);
+                    // a difference of zero skips the refresh. The text is parsed with the current
+                    // culture, and text that does not parse, such as "." alone, changes nothing.
+                    decimal cant = (nueva_cantidad - prod_ticket.ElementAt(fila).Cantidad);
 
                     if (cant != 0)
                     {
@@ -579,12 +579,12 @@ namespace Punto_de_Venta.Paginas
         {
             if (e.Key == Key.Return)
             {
-                if (!tb_actualiza_precio.Text.Trim().Equals(""))
+                if (decimal.TryParse(tb_actualiza_precio.Text, out decimal nuevo_precio))
                 {
                     // The value entered here replaces the line Subtotal directly and leaves
                     // PrecioVenta unchanged, so the Precio column and the Subtotal no longer
                     // agree.
-                    prod_ticket.ElementAt(fila).Subtotal = Convert.ToDecimal(tb_actualiza_precio.Text);
+                    prod_ticket.ElementAt(fila).Subtotal = nuevo_precio;
                     dg_venta.Items.Refresh();
                     calcularTotal();
                 }
