@@ -757,7 +757,15 @@ namespace Punto_de_Venta
                 Debtors.Clear();
                 // The list is rebuilt from the database, so the grid shows what was actually
                 // stored regardless of which step threw.
-                foreach (var d in PrestamoDB.Load()) Debtors.Add(d);
+                try
+                {
+                    foreach (var d in PrestamoDB.Load()) Debtors.Add(d);
+                }
+                catch
+                {
+                    _loadFailed = true;
+                    UpdateSelectionButtons();
+                }
                 DebtorsView.Refresh();
                 ToastNotification.Show("Error critico al procesar abono: " + ex.Message, ToastType.Error);
             }
