@@ -140,6 +140,7 @@ namespace Punto_de_Venta
 
             // PaperSize takes hundredths of an inch, so 203 is about 2.03 in wide. The height
             // comes from alto_ticket.
+            alto_ticket = 5 + 10 * (header_ticket.Count + subheader_ticket.Count + items_ticket.Count + total_ticket.Count + footer_ticket.Count + 6);
             PaperSize ps = new PaperSize("58mm Series Printer", 203, alto_ticket);
 
             pd.PrintPage += new PrintPageEventHandler(print_document_imprimir_ticket);
