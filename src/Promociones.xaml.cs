@@ -428,9 +428,9 @@ namespace Punto_de_Venta
                     PorcentajeDescuentoBox.Focus();
                     return;
                 }
-                // Values above 1 are read as percents and values up to 1 as fractions, e.g. 50 ->
+                // Values of 1 or more are read as percents and values below 1 as fractions, e.g. 50 ->
                 // 0.50 and 0.25 -> 0.25.
-                p.PorcentajeDescuento = porcentajeInput > 1 ? porcentajeInput / 100m : porcentajeInput;
+                p.PorcentajeDescuento = porcentajeInput >= 1 ? porcentajeInput / 100m : porcentajeInput;
                 p.CantidadMinima = 0;
                 p.PrecioEspecial = 0m;
                 p.ProductoIdSecundario = 0;
@@ -462,11 +462,12 @@ namespace Punto_de_Venta
                     return;
                 }
 
+                bool estabaVencida = p.EstaVencida;
                 p.FechaInicio = inicio;
                 p.FechaFin = fin;
-                // A valid date range always reactivates the promotion; the checks above guarantee
+                // A valid date range reactivates a promotion that had expired; the checks above guarantee
                 // the end is not in the past.
-                p.Activa = true;
+                if (estabaVencida) p.Activa = true;
             }
             else
             {
