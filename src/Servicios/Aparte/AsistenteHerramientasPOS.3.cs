@@ -503,7 +503,7 @@ public static partial class AsistenteHerramientasPOS
                     return new
                     {
                         exito = true,
-                        nota = $"Nota {nota.Id}: {nota.Titulo} {(nota.EsFijado ? "fijada" : "desfijada")}."
+                        nota = $"Nota {nota.Id}: {nota.Titulo} {(!nota.EsFijado ? "fijada" : "desfijada")}."
                     };
                 }
             case "nota_crear":
