@@ -420,7 +420,8 @@ public static class BackupService
                 Microsoft.Data.Sqlite.SqliteConnection.ClearPool(clearConn);
 
             // Paso 3: respaldo de seguridad automático antes de sobreescribir (incluye WAL si estaba activo).
-            GenerarRespaldo("PreRestauracion");
+            if (!GenerarRespaldo("PreRestauracion") && File.Exists(DatabaseHelper.DbPath))
+                throw new IOException("No se pudo generar el respaldo de seguridad previo; la restauracion se cancelo sin modificar la base de datos actual.");
 
             // Paso 4: detener servidor web para liberar el file lock sobre la BD.
             if (servidorEstabaCorriendo)
