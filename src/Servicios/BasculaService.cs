@@ -506,12 +506,12 @@ public static class BasculaService
         if (string.IsNullOrWhiteSpace(respuesta))
             return false;
 
-        // Allows an optional sign and at most three decimals, and the number may not touch other
-        // digits, dots or commas. So "1.2345" and "1,250.5" give no match at all instead of a
+        // Allows an optional sign, which may follow a comma, and at most three decimals, and the
+        // number may not touch other digits, dots or commas. So "1.2345" and "1,250.5" give no match at all instead of a
         // partial number.
         var matches = Regex.Matches(
             respuesta,
-            @"(?<![\d.,])([+-]?\s*\d+(?:[.,]\d{1,3})?)(?![\d.,])",
+            @"((?:(?<![\d.])[+-]\s*|(?<![\d.,+-]))\d+(?:[.,]\d{1,3})?)(?![\d.,])",
             RegexOptions.CultureInvariant);
 
         if (matches.Count == 0)
@@ -540,6 +540,7 @@ public static class BasculaService
 
             // Conversión automática gr/lbs para normalizar a kilogramos
             if (Regex.IsMatch(respuesta, @"(?<![a-zA-Z])(?:gr?s?|gramos?)(?![a-zA-Z])", RegexOptions.IgnoreCase) &&
+                !Regex.IsMatch(respuesta, @"(?<![a-zA-Z])lbs?(?![a-zA-Z])", RegexOptions.IgnoreCase) &&
                 !Regex.IsMatch(respuesta, @"(?<![a-zA-Z])kgs?(?![a-zA-Z])", RegexOptions.IgnoreCase))
             {
                 pesoCandidato = Math.Round(pesoCandidato / 1000m, 3, MidpointRounding.AwayFromZero);
