@@ -197,10 +197,10 @@ public static class TicketService
                     if (detectedState == 6 || (printerState & 0x00800000) != 0) // Door open
                         return (true, true, $"La tapa de la impresora '{nombre}' está abierta.");
 
-                    if (workOffline || detectedState == 9 || (printerState & 0x00000080) != 0 || (printerState & 0x00000400) != 0) // Offline / Not available
+                    if (workOffline || detectedState == 9 || (printerState & 0x00000080) != 0 || (printerState & 0x00001000) != 0) // Offline / Not available
                         return (true, true, $"La impresora '{nombre}' está fuera de línea (Offline) o desconectada.");
 
-                    if (detectedState == 2 || detectedState == 10 || detectedState == 11 || (printerState & 0x00000002) != 0) // General Error
+                    if (detectedState == 10 || detectedState == 11 || (printerState & 0x00000002) != 0) // General Error
                         return (true, true, $"La impresora '{nombre}' reporta un estado de error en la cola de Windows.");
                 }
             }
