@@ -61,6 +61,8 @@ namespace Punto_de_Venta
                     bool existeDir = false;
                     bool existeYear = false;
                     bool existeMont = false;
+                    this.dirYear = false;
+                    this.dirMonth = false;
                     //verifico si existe el directorio del RFC
                     if (!this.existeDir)
                     {
