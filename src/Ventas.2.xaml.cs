@@ -77,6 +77,7 @@ namespace Punto_de_Venta
                     }
                     catch
                     {
+                        Cambio = -Total;
                         new MessageBoxCustom("Error en el metodo de pago", MessageType.Error, MessageButtons.Ok).ShowDialog();
 
                     }
@@ -574,7 +575,7 @@ namespace Punto_de_Venta
                     venta.FechaRegistro = DateTime.Now;
 
                     int id_venta = ventasCRUD.agregar(venta);
-                    bool ok_detalleventa = false;
+                    bool ok_detalleventa = true;
                     foreach (var pr in prod_ticket)
                     {
                         DetalleVenta detalleVenta = new DetalleVenta();
@@ -592,12 +593,12 @@ namespace Punto_de_Venta
                             detalleVenta = new DetalleVenta() { IdVenta = id_venta, Producto = pr.IdProducto, Cantidad = pr.Cantidad, CantidadCaja = pr.CantidadCaja, VentaCaja = pr.VentaCaja, PrecioCompra = pr.PrecioCompra, PrecioVenta = pr.PrecioVenta, SubTotal = pr.Subtotal };
                         }
                         detalleVenta.FechaRegistro = DateTime.Now;
-                        ok_detalleventa = ventasCRUD.agregar_detalles_venta(detalleVenta);
+                        ok_detalleventa = ventasCRUD.agregar_detalles_venta(detalleVenta) && ok_detalleventa;
 
                         ti_item.Add(new ticket_items() { Cantidad = pr.Cantidad.ToString(), Nombre = pr.NombreProducto, Total = pr.Subtotal.ToString(), VentaCaja = pr.VentaCaja });
                     }
-                    // Only the sale id and the result of the last detail insert are checked before
-                    // the receipt is printed.
+                    // The sale id and the results of all detail inserts are checked before the
+                    // receipt is printed.
                     if (ok_detalleventa && id_venta != 0)
                     {
                         if (venta.PagoCon == -1)
@@ -620,6 +621,14 @@ namespace Punto_de_Venta
                     else
                     {
                         new MessageBoxCustom("No se pudo completar la venta, o hay un error de registro, contacte a soporte y guarde el ticket", MessageType.Warning, MessageButtons.Ok).ShowDialog();
+                        try
+                        {
+                            MainWindow main = (MainWindow)Application.Current.MainWindow;
+                            main.ResetVentas();
+                        }
+                        catch
+                        {
+                        }
                     }
                 }
             }
