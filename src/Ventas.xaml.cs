@@ -461,7 +461,7 @@ namespace Punto_de_Venta
             {
                 foreach (var item in sale.Productos)
                 {
-                    var product = _catalog.FirstOrDefault(p => p.Id == item.Id || string.Equals(p.Nombre, item.Nombre, StringComparison.OrdinalIgnoreCase));
+                    var product = _catalog.FirstOrDefault(p => p.Id == item.ProductoId) ?? _catalog.FirstOrDefault(p => string.Equals(p.Nombre, item.Nombre, StringComparison.OrdinalIgnoreCase));
                     if (product != null)
                     {
                         item.SeVendePorPeso = product.SeVendePorPeso;
