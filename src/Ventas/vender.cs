@@ -31,6 +31,7 @@ namespace Punto_de_Venta.Ventas
         public String[] empresa = new String[20];
         public String[] datosVenta = new String[12];
         private bool venta = false;
+        private System.IO.StringReader printReader;
         public String opcionVenta = "";
         public String comprobante = "";
         /// <summary>
@@ -338,7 +339,7 @@ namespace Punto_de_Venta.Ventas
             oPDialog.Document = OPrintDoc;
             if (DialogResult.OK == oPDialog.ShowDialog())
             {
-                System.IO.StringReader reader = new System.IO.StringReader(richTextBox1.Text);
+                printReader = new System.IO.StringReader(richTextBox1.Text);
                 OPrintDoc.PrintPage += new System.Drawing.Printing.PrintPageEventHandler(DocumentToPrint_PrintPage);
                 OPrintDoc.Print();
             }
@@ -350,7 +351,7 @@ namespace Punto_de_Venta.Ventas
         /// </summary>
         public void DocumentToPrint_PrintPage(System.Object sender, System.Drawing.Printing.PrintPageEventArgs e)
         {
-            System.IO.StringReader reader = new System.IO.StringReader(richTextBox1.Text);
+            System.IO.StringReader reader = printReader;
             float LinesPerPage = 0;
             float YPosition = 0;
             int Count = 0;
@@ -494,8 +495,8 @@ namespace Punto_de_Venta.Ventas
         /// Registers the sale only when there is at least one cart row, a non-empty tbx_rfc (the
         /// designer fills it with a default, so the check fails only if that was cleared) and a Yes
         /// at the confirmation. The sale header, every cart line and every stock decrement run
-        /// between BeginTransaction and Commit. Any exception in the try goes to Rollback and shows
-        /// a message.
+        /// between BeginTransaction and Commit. Any exception before the Commit goes to Rollback;
+        /// one after it clears the form. Either shows a message.
         /// </summary>
         private void realizarVenta() {
             
@@ -506,6 +507,7 @@ namespace Punto_de_Venta.Ventas
                     if (MessageBox.Show("¿Desea realizar la venta?", "Confirmar Venta", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                     {
                         conexion c = new conexion();
+                        bool confirmada = false;
                         try
                         {
                             // Month and day are not zero-padded, so month 3 and day 5 end in
@@ -570,6 +572,7 @@ namespace Punto_de_Venta.Ventas
                                 restarProducto(c, t1, t2);
                             }
                             c.trans.Commit();
+                            confirmada = true;
                             MessageBox.Show("Producto Vendido", "Producto Vendido", MessageBoxButtons.OK, MessageBoxIcon.Information);
                             // ticket reads the grid and the total boxes, so it must run before
                             // clear empties them.
@@ -579,11 +582,13 @@ namespace Punto_de_Venta.Ventas
                         }
                         catch (Exception sql)
                         {
-                            c.trans.Rollback(); MessageBox.Show("Ocurrio un problema: " + sql, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            if (confirmada) { clear(); venta = true; }
+                            else if (c.trans != null) c.trans.Rollback();
+                            MessageBox.Show("Ocurrio un problema: " + sql, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         }
                         finally
                         {
-                            c.trans.Dispose();
+                            if (c.trans != null) c.trans.Dispose();
                             c.conexionDB().Close();
                             c.conexionDB().Dispose();
                         }
@@ -707,9 +712,9 @@ namespace Punto_de_Venta.Ventas
                 if (dataGridView1.Rows.Count > 0)
                 {
                     // Column 3 is Cantidad and column 5 is Disponible.
-                    if (Convert.ToInt32(dataGridView1[3, dataGridView1.CurrentRow.Index].Value) < Convert.ToInt32(dataGridView1[5, dataGridView1.CurrentRow.Index].Value))
+                    if (Convert.ToDouble(dataGridView1[3, dataGridView1.CurrentRow.Index].Value) < Convert.ToDouble(dataGridView1[5, dataGridView1.CurrentRow.Index].Value))
                     {
-                        dataGridView1[3, dataGridView1.CurrentRow.Index].Value = Convert.ToInt32(dataGridView1[3, dataGridView1.CurrentRow.Index].Value) + 1;
+                        dataGridView1[3, dataGridView1.CurrentRow.Index].Value = Convert.ToDouble(dataGridView1[3, dataGridView1.CurrentRow.Index].Value) + 1;
                         totales();
                     }
                 }
@@ -1140,8 +1145,8 @@ namespace Punto_de_Venta.Ventas
 
         /// <summary>
         /// Runs after a cell edit. A quantity above Disponible is set back to Disponible. Otherwise
-        /// an empty price becomes 1 and Subtotal is recomputed. Any parse error sets the price to
-        /// 1. totales runs in every case and rewrites every Subtotal, including that of a clamped
+        /// an empty price becomes 1 and Subtotal is recomputed. A parse error sets the edited
+        /// quantity, or otherwise the price, to 1. totales runs in every case and rewrites every Subtotal, including that of a clamped
         /// row.
         /// </summary>
         private void dataGridView1_CellEndEdit(object sender, DataGridViewCellEventArgs e)
@@ -1166,7 +1171,7 @@ namespace Punto_de_Venta.Ventas
             catch (Exception ew)
             {
                 MessageBox.Show("Error al modificar el precio: " + ew.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                dataGridView1[2, dataGridView1.CurrentRow.Index].Value = 1;
+                dataGridView1[e.ColumnIndex == 3 ? 3 : 2, dataGridView1.CurrentRow.Index].Value = 1;
             }
             finally
             {
