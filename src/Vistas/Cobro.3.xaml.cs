@@ -289,15 +289,16 @@ namespace Punto_de_Venta.Vistas
 
             var ci = System.Globalization.CultureInfo.GetCultureInfo("en-US"); // Punto para decimales
             var ciEs = System.Globalization.CultureInfo.GetCultureInfo("es-ES"); // Coma para decimales local
+            var estilo = System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands;
 
             var strCosto = QuickCostBox.Text.Trim();
             var strMargen = QuickMarginBox.Text.Trim();
 
-            bool isCostoOk = decimal.TryParse(strCosto, System.Globalization.NumberStyles.Number, ci, out decimal cost) ||
-                             decimal.TryParse(strCosto, System.Globalization.NumberStyles.Number, ciEs, out cost);
+            bool isCostoOk = decimal.TryParse(strCosto, estilo, ci, out decimal cost) ||
+                             decimal.TryParse(strCosto, estilo, ciEs, out cost);
 
-            bool isMargenOk = decimal.TryParse(strMargen, System.Globalization.NumberStyles.Number, ci, out decimal margin) ||
-                              decimal.TryParse(strMargen, System.Globalization.NumberStyles.Number, ciEs, out margin);
+            bool isMargenOk = decimal.TryParse(strMargen, estilo, ci, out decimal margin) ||
+                              decimal.TryParse(strMargen, estilo, ciEs, out margin);
 
             // Negative or unparsable input clears the price instead of showing a partial value.
             if (isCostoOk && isMargenOk && cost >= 0 && margin >= 0)
@@ -369,12 +370,13 @@ namespace Punto_de_Venta.Vistas
 
             var ci = System.Globalization.CultureInfo.GetCultureInfo("en-US");
             var ciEs = System.Globalization.CultureInfo.GetCultureInfo("es-ES");
+            var estilo = System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands;
 
             decimal cost;
             // && binds tighter than ||, so the cost is rejected when neither culture can parse it
             // or when it is negative.
-            if (!decimal.TryParse(QuickCostBox.Text.Trim(), System.Globalization.NumberStyles.Number, ci, out cost) &&
-                !decimal.TryParse(QuickCostBox.Text.Trim(), System.Globalization.NumberStyles.Number, ciEs, out cost) ||
+            if (!decimal.TryParse(QuickCostBox.Text.Trim(), estilo, ci, out cost) &&
+                !decimal.TryParse(QuickCostBox.Text.Trim(), estilo, ciEs, out cost) ||
                 cost < 0)
             {
                 QuickValidationMessage.Text = "Costo no valido.";
@@ -384,8 +386,8 @@ namespace Punto_de_Venta.Vistas
             }
 
             decimal margin;
-            if (!decimal.TryParse(QuickMarginBox.Text.Trim(), System.Globalization.NumberStyles.Number, ci, out margin) &&
-                !decimal.TryParse(QuickMarginBox.Text.Trim(), System.Globalization.NumberStyles.Number, ciEs, out margin) ||
+            if (!decimal.TryParse(QuickMarginBox.Text.Trim(), estilo, ci, out margin) &&
+                !decimal.TryParse(QuickMarginBox.Text.Trim(), estilo, ciEs, out margin) ||
                 margin < 0)
             {
                 QuickValidationMessage.Text = "Ganancia no valida.";
