@@ -301,11 +301,11 @@ namespace Punto_de_Venta.Vistas
                 SeVendePorPeso = product.SeVendePorPeso,
                 ContarComoUnaPieza = product.ContarComoUnaPieza
             };
-            ActualizarVisibilidadEmptyState();
             // The handler is attached before Add, so quantity edits on the new line refresh the
             // totals from the start.
             item.PropertyChanged += CartItem_PropertyChanged;
             Cart.Add(item);
+            ActualizarVisibilidadEmptyState();
 
             if (CartGrid is not null)
             {
@@ -688,6 +688,7 @@ namespace Punto_de_Venta.Vistas
                 {
                     // No toast is shown here because the recovery toast follows.
                     PausarVentaActual(mostrarToast: false);
+                    if (Cart.Count > 0) return;
                 }
                 else
                 {
@@ -726,7 +727,7 @@ namespace Punto_de_Venta.Vistas
 
                 // Eliminar de la BD de ventas en espera
                 Datos.VentaEnEsperaDB.Delete(seleccionada.Id);
-                _ventasEnEspera.Remove(seleccionada);
+                _ventasEnEspera.Remove(_ventasEnEspera.FirstOrDefault(v => v.Id == seleccionada.Id) ?? seleccionada);
                 ActualizarBadgeVentasEnEspera();
                 ActualizarVisibilidadEmptyState();
                 RefreshSummary();
