@@ -154,7 +154,13 @@ public partial class Cobro : UserControl, ILimpiarSeleccion, IManejadorEscape, I
         catch (Exception ex)
         {
             // Reloads the catalog so shown stock matches the database after a failed save.
-            _catalog = ProductoDB.Load();
+            try
+            {
+                _catalog = ProductoDB.Load();
+            }
+            catch
+            {
+            }
             ToastNotification.Show("Error critico al guardar prestamo: " + ex.Message, ToastType.Error);
         }
     }
