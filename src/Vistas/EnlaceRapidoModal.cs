@@ -58,6 +58,10 @@ namespace Punto_de_Venta.Vistas
         private void TxtBusqueda_TextChanged(object sender, TextChangedEventArgs e)
         {
             string query = TxtBusqueda.Text.Trim();
+            if (_productoSeleccionado != null && TxtBusqueda.Text != _productoSeleccionado.Nombre)
+            {
+                _productoSeleccionado = null;
+            }
             // Picking a suggestion writes its name into this box, which raises TextChanged again.
             // Without this check the popup would reopen over the chosen product.
             if (query.Length == 0 || (_productoSeleccionado != null && TxtBusqueda.Text == _productoSeleccionado.Nombre))
