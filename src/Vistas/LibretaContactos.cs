@@ -28,6 +28,7 @@ namespace Punto_de_Venta.Vistas
         /// </summary>
         private bool _cargandoDatos = false;
         private DispatcherTimer? _timerAutoGuardar;
+        private bool _ultimoGuardadoFallido = false;
 
         public LibretaContactos()
         {
@@ -244,6 +245,7 @@ namespace Punto_de_Venta.Vistas
 
         private void GuardarNotaActualSilencioso()
         {
+            _ultimoGuardadoFallido = false;
             if (_notaSeleccionada == null || _cargandoDatos) return;
 
             // Title and phone are compared trimmed, so adding only surrounding spaces saves
@@ -257,7 +259,10 @@ namespace Punto_de_Venta.Vistas
                 _notaSeleccionada.Contenido != nuevoContenido)
             {
                 // The object takes the new values before Guardar runs. If Guardar throws, the
-                // values stay on it and only the status text reports the failure.
+                // previous values are put back so a later save tries again.
+                var tituloAnterior = _notaSeleccionada.Titulo;
+                var telefonoAnterior = _notaSeleccionada.Telefono;
+                var contenidoAnterior = _notaSeleccionada.Contenido;
                 _notaSeleccionada.Titulo = nuevoTitulo;
                 _notaSeleccionada.Telefono = nuevoTelefono;
                 _notaSeleccionada.Contenido = nuevoContenido;
@@ -269,6 +274,10 @@ namespace Punto_de_Venta.Vistas
                 }
                 catch
                 {
+                    _notaSeleccionada.Titulo = tituloAnterior;
+                    _notaSeleccionada.Telefono = telefonoAnterior;
+                    _notaSeleccionada.Contenido = contenidoAnterior;
+                    _ultimoGuardadoFallido = true;
                     TxtEstadoGuardado.Text = Servicios.IdiomaService.Obtener("NotebookSaveError", "Error al guardar");
                 }
             }
@@ -316,6 +325,11 @@ namespace Punto_de_Venta.Vistas
         {
             if (_notaSeleccionada == null) return;
             GuardarNotaActualSilencioso();
+            if (_ultimoGuardadoFallido)
+            {
+                ToastNotification.Show(Servicios.IdiomaService.Obtener("NotebookSaveError", "Error al guardar"), ToastType.Error);
+                return;
+            }
             ToastNotification.Show(Servicios.IdiomaService.Obtener("NotebookSavedToast", "Nota guardada correctamente"), ToastType.Success);
         }
 
