@@ -25,7 +25,9 @@ public static class ModalFocusHelper
             if (ReferenceEquals(actual, ancestro)) return true;
             // Falls back to the logical parent when there is no visual one, so elements outside
             // the visual tree still reach the modal.
-            actual = VisualTreeHelper.GetParent(actual) ?? LogicalTreeHelper.GetParent(actual);
+            actual = actual is Visual or System.Windows.Media.Media3D.Visual3D
+                ? VisualTreeHelper.GetParent(actual) ?? LogicalTreeHelper.GetParent(actual)
+                : LogicalTreeHelper.GetParent(actual);
         }
         return false;
     }
