@@ -13,7 +13,7 @@ namespace Punto_de_Venta
         {
             String letras = "";
             double cantidad = 0;
-            int numero = 0;
+            long numero = 0;
             cantidad = double.Parse(cant);
             if (cantidad > 99999999999.99)
             {
@@ -25,7 +25,7 @@ namespace Punto_de_Venta
                 // double.
                 string[] split = cant.Split('.');
 
-                numero = Convert.ToInt32(split[0]);
+                numero = Convert.ToInt64(split[0]);
                 // Padding to 12 digits fixes the group offsets: 1500 becomes "000000001500", with
                 // units at 9-11, thousands at 6-8 and millions at 3-5.
                 string str_numero = numero.ToString("D12");
@@ -52,15 +52,15 @@ namespace Punto_de_Venta
                 int centavos = 0;
                 if (split.Length > 1)
                 {
-                    centavos = Convert.ToInt32(split[1]);
+                    centavos = Convert.ToInt32(split[1].PadRight(2, '0').Substring(0, 2));
                 }
                 // The cents go in before the loop because the loop only prepends words in front of
                 // what is already built.
                 letras = letras + centavos.ToString()+"/100 M.N.";
 
-                // Groups are handled right to left: conx 0 is units, 1 thousands, 2 millions. The
-                // first three padded digits are never read.
-                for (int conx = 0; conx < 3; conx++)
+                // Groups are handled right to left: conx 0 is units, 1 thousands, 2 millions, 3
+                // thousands of millions.
+                for (int conx = 0; conx < 4; conx++)
                 {
                     switch (conx)
                     {
@@ -84,8 +84,12 @@ namespace Punto_de_Venta
                                 else
                                     letras = "millones " + letras;
                             break;
+                        case 3:
+                            if (numero >= 1000000000)
+                                letras = "mil " + letras;
+                            break;
                     }
-                    // Same offsets as case 1: 9, 6 and 3 for conx 0, 1 and 2.
+                    // Same offsets as case 1: 9, 6, 3 and 0 for conx 0, 1, 2 and 3.
                     int pos = 10 - ((conx * 3) + 1);
                     String columna1 = str_numero.ToString().Substring(pos, 3);
                     // A "000" group yields an empty string, so zero groups add nothing.
