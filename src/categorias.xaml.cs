@@ -52,8 +52,8 @@ namespace Punto_de_Venta
 
                 bool modificado = false;
 
-                // With id 0, modificar is tried first and agregar runs only when it returns false.
-                if (int.Parse(txt_id.Text)==0) 
+                // modificar is tried first and agregar runs only when it returns false.
+                if (int.Parse(txt_id.Text)>=0) 
                 {
                     modificado = catCRUD.modificar(nuevo);
                     if (modificado == false) 
