@@ -402,9 +402,10 @@ public partial class estadisticas : Page
             return;
         }
 
-        oVenta = ventasCRUD.consultar_ticket(tb_buscar_ticket.Text.Trim());
-        if (oVenta != null)
+        Modelo.Venta encontrada = ventasCRUD.consultar_ticket(tb_buscar_ticket.Text.Trim());
+        if (encontrada != null)
         {
+            oVenta = encontrada;
             PersonasCRUD personasCRUD = new PersonasCRUD();
             Persona persona = personasCRUD.encontrar_persona_id(oVenta.IdUsuario);
 
