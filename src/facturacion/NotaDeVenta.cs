@@ -322,7 +322,7 @@ namespace Punto_de_Venta.facturacion
                 {
                     DocumentoRelacionado unDocRel = pagos[x];
 
-                    for (int v = 0; v < 7; v++)
+                    for (int v = 1; v < 7; v++)
                     {
                         PdfPCell subcelda = new PdfPCell();
                         switch (v)
