@@ -373,7 +373,7 @@ namespace Punto_de_Venta
                 // invoice, so that concept is still inserted into almacen when the invoice
                 // supplies an id.
                 string comParar = existeProducto(descripcion, true);
-                if (comParar != "")
+                if (comParar != "" && idProducto == "")
                 {
                     idProducto = comParar;
                 }
