@@ -28,6 +28,7 @@ namespace Punto_de_Venta.pedidos
         bool venta = false; //bandera para facturar despues de la venta
         public string opcionVenta = ""; //bandera para abrir datos de la venta
         public string comprobante = "";
+        System.IO.StringReader lectorTicket;   //texto pendiente de imprimir entre paginas
 
         /// <summary>
         /// em holds the company RFC. It is stored before InitializeComponent and is used for the
@@ -89,7 +90,7 @@ namespace Punto_de_Venta.pedidos
                     // cell throws.
                     if (dataGridView1[0, a].Value.ToString() == tbx_idproduct.Text)
                     {
-                        if (Convert.ToInt32(dataGridView1[3, dataGridView1.RowCount - 1].Value) < Convert.ToInt32(dataGridView1[5, dataGridView1.RowCount - 1].Value))
+                        if (Convert.ToInt32(dataGridView1[3, a].Value) < Convert.ToInt32(dataGridView1[5, a].Value))
                         {
                             int cantidad = Convert.ToInt32(dataGridView1[3, a].Value);
                             dataGridView1[3, a].Value = (cantidad + 1).ToString();
@@ -131,6 +132,7 @@ namespace Punto_de_Venta.pedidos
                                 // DataError when the cell is shown, and only "16" adds IVA in
                                 // totales.
                                 dataGridView1[7, dataGridView1.RowCount - 1].Value = cn.lector["tasa"].ToString();
+                                dataGridView1["Descuento", dataGridView1.RowCount - 1].Value = "0";
                                 
                             }
                             else
@@ -325,6 +327,7 @@ namespace Punto_de_Venta.pedidos
             {
 
                 System.IO.StringReader texto = new System.IO.StringReader(richTextBox1.Text);
+                lectorTicket = texto;
                 // The page handler is attached only when the user confirms the print dialog.
                 // Cancelling prints nothing, but the order is already saved.
                 p.PrintPage += new PrintPageEventHandler(DocumentToPrint_PrintPage);
@@ -334,7 +337,8 @@ namespace Punto_de_Venta.pedidos
         //impresion de ticket anexo
         public void DocumentToPrint_PrintPage(object sender, PrintPageEventArgs e)
         {
-            System.IO.StringReader texto = new System.IO.StringReader(richTextBox1.Text);
+            if (lectorTicket == null) lectorTicket = new System.IO.StringReader(richTextBox1.Text);
+            System.IO.StringReader texto = lectorTicket;
             float nLineasPorPag = 0;
             float YPositionPorPagina = 0;
             int Conteo = 0;
@@ -366,6 +370,7 @@ namespace Punto_de_Venta.pedidos
             else
             {
                 e.HasMorePages = false;
+                lectorTicket = null;
             }            
             // The logo path is built from the company id in empresa[0] and the file name in
             // empresa[19]. Image.FromFile throws if the file is missing.
@@ -523,6 +528,7 @@ namespace Punto_de_Venta.pedidos
                                 actualizar = true;
                             }
                             conexion c = new conexion();
+                            bool registrado = false;
                             try
                             {
                                 //fecha
@@ -596,6 +602,7 @@ namespace Punto_de_Venta.pedidos
                                 // The message, the receipt, the form reset and the XML copy all
                                 // come after the commit.
                                 c.trans.Commit();
+                                registrado = true;
                                 MessageBox.Show("Pedido registrado", "Producto Vendido", MessageBoxButtons.OK, MessageBoxIcon.Information);
 
                                 //mostrar ticket
@@ -621,11 +628,22 @@ namespace Punto_de_Venta.pedidos
                                         File.Copy(tbx_xml.Text, newPath, true);
                                     }
                                 }
+                                tbx_xml.Text = "";
                             }
                             catch (Exception exc)
                             {
-                                MessageBox.Show("Ocurrio un problema: " + exc, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                                c.trans.Rollback();
+                                if (registrado)
+                                {
+                                    MessageBox.Show("El pedido se registro, pero ocurrio un problema: " + exc, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                    clear();
+                                    tbx_xml.Text = "";
+                                    venta = true;
+                                }
+                                else
+                                {
+                                    MessageBox.Show("Ocurrio un problema: " + exc, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                    c.trans.Rollback();
+                                }
                             }
                             finally
                             {
@@ -1261,8 +1279,9 @@ namespace Punto_de_Venta.pedidos
             catch (Exception err)
             {
                 MessageBox.Show("Error al modificar el precio: " + err.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                // On any parse error, the price is reset to 1, not the edited cell.
-                dataGridView1[2, dataGridView1.CurrentRow.Index].Value = 1;
+                // On a parse error, the quantity is reset to 1 if it was the edited cell,
+                // otherwise the price.
+                dataGridView1[e.ColumnIndex == 3 ? 3 : 2, dataGridView1.CurrentRow.Index].Value = 1;
             }
             finally
             {
