@@ -95,9 +95,9 @@ namespace Punto_de_Venta
                         TipoPersona = LocaleCombo.SelectedIndex + 1 // 1 o 2
                     };
 
-                    // Insert happens only when the grid shows no rows and nothing is selected.
-                    // With any rows listed, the record goes to modificar even with id 0.
-                    if (dg_db.Items.Count == 0 && txt_index.Text.Equals("0") && txt_id.Text.Equals("0"))
+                    // Insert happens when nothing is selected and the id is 0.
+                    // Otherwise the record goes to modificar.
+                    if (txt_index.Text.Equals("0") && txt_id.Text.Equals("0"))
                     {
                         agrego = personasCRUD.agregar(persona);
 
