@@ -262,8 +262,9 @@ namespace Punto_de_Venta
                         int limiteTraslados = xmlElement.GetElementsByTagName("cfdi:Impuestos").Item(nodosImpuestos).ChildNodes.Item(i).ChildNodes.Count;
                         for (int j = 0; j < limiteTraslados; j++)
                         {
-                            // A Traslado without TasaOCuota throws here. The catch then returns
-                            // whatever was found before that node, or "0.00".
+                            // A Traslado without TasaOCuota, such as an exempt one, is skipped.
+                            if (xmlElement.GetElementsByTagName("cfdi:Impuestos").Item(nodosImpuestos).ChildNodes.Item(i).ChildNodes.Item(j).Attributes["TasaOCuota"] == null)
+                                continue;
                             string tasa = xmlElement.GetElementsByTagName("cfdi:Impuestos").Item(nodosImpuestos).ChildNodes.Item(i).ChildNodes.Item(j).Attributes["TasaOCuota"].InnerText.ToString();
                             // Matches on substring, so a rate written as "0.160000" is picked up.
                             // If several transfers match, the last one's Importe is kept.
@@ -375,8 +376,9 @@ namespace Punto_de_Venta
                         for (int j = 0; j < limiteImpuestosLocales; j++)
                         {
                             // A local tax child without TasadeTraslado, such as a withholding
-                            // entry, throws here. That ends the search and keeps any value already
-                            // found.
+                            // entry, is skipped.
+                            if (xmlElement.GetElementsByTagName("cfdi:Complemento").Item(0).ChildNodes.Item(i).ChildNodes.Item(j).Attributes["TasadeTraslado"] == null)
+                                continue;
                             string tasa = xmlElement.GetElementsByTagName("cfdi:Complemento").Item(0).ChildNodes.Item(i).ChildNodes.Item(j).Attributes["TasadeTraslado"].InnerText.ToString();
                             // Exact text comparison. Only these six spellings of a 3 percent rate
                             // match; "3.000000" or "3.5" leave the result unchanged.
@@ -410,9 +412,8 @@ namespace Punto_de_Venta
                         {
                             OtrosImpuestos item = new OtrosImpuestos();
                             // When a child has no TasadeRetencion, the indexer yields null and
-                            // reading Name throws. The outer catch then returns only the items
-                            // added before that child.
-                            if (xmlElement.GetElementsByTagName("cfdi:Complemento").Item(0).ChildNodes.Item(i).ChildNodes.Item(j).Attributes["TasadeRetencion"].Name.ToString() == "TasadeRetencion")
+                            // the child is read as a transfer entry instead.
+                            if (xmlElement.GetElementsByTagName("cfdi:Complemento").Item(0).ChildNodes.Item(i).ChildNodes.Item(j).Attributes["TasadeRetencion"] != null)
                             {
                                 string tasa = xmlElement.GetElementsByTagName("cfdi:Complemento").Item(0).ChildNodes.Item(i).ChildNodes.Item(j).Attributes["TasadeRetencion"].InnerText.ToString();
                                 string nombre = xmlElement.GetElementsByTagName("cfdi:Complemento").Item(0).ChildNodes.Item(i).ChildNodes.Item(j).Attributes["ImpLocRetenido"].InnerText.ToString();
