@@ -357,12 +357,12 @@ namespace Punto_de_Venta
         {
             if (e.Key == Key.Return)
             {
-                if (!tb_actualiza_cantidad.Text.Trim().Equals(""))
+                if (decimal.TryParse(tb_actualiza_cantidad.Text, out decimal nueva_cantidad))
                 {
                     // The typed value is the new total quantity, and only the difference is
                     // applied. For example, current 3 and typed 5 gives +2, ending at 5. Typing
-                    // the current quantity changes nothing.
-                    decimal cantidad_n = Convert.ToDecimal(tb_actualiza_cantidad.Text) - prod_ticket.ElementAt(fila).Cantidad;
+                    // the current quantity, or text that does not parse, changes nothing.
+                    decimal cantidad_n = nueva_cantidad - prod_ticket.ElementAt(fila).Cantidad;
                     if (cantidad_n!=0)
                     {
                         prod_ticket.ElementAt(fila).Cantidad += cantidad_n;
@@ -408,11 +408,11 @@ namespace Punto_de_Venta
         {
             if (e.Key == Key.Return)
             {
-                if (!tb_actualiza_precio.Text.Trim().Equals(""))
+                if (decimal.TryParse(tb_actualiza_precio.Text, out decimal nuevo_precio))
                 {
                     // The typed value becomes the line's subtotal directly. PrecioVenta and
                     // Cantidad stay as they were.
-                    prod_ticket.ElementAt(fila).Subtotal = Convert.ToDecimal(tb_actualiza_precio.Text);
+                    prod_ticket.ElementAt(fila).Subtotal = nuevo_precio;
                     dg_venta.Items.Refresh();
                     calcularTotal();
                 }
