@@ -64,16 +64,16 @@ namespace Punto_de_Venta.Datos
                     int deudorId = reader.GetInt32(1);
                     if (deudoresDict.TryGetValue(deudorId, out var deudor))
                     {
-                        // If neither the invariant nor the es-MX parse succeeds, TryParse leaves
+                        // If neither the es-MX nor the invariant parse succeeds, TryParse leaves
                         // fechaAbono at DateTime.MinValue and the abono is still added with that
                         // date.
                         string fechaRaw = reader.GetString(2);
-                        // Parse robusto: intenta ISO con Invariant primero, luego fecha local corta
+                        // Parse robusto: intenta fecha local (que tambien lee ISO) primero, luego Invariant
                         DateTime fechaAbono;
-                        if (!DateTime.TryParse(fechaRaw, System.Globalization.CultureInfo.InvariantCulture,
+                        if (!DateTime.TryParse(fechaRaw, System.Globalization.CultureInfo.GetCultureInfo("es-MX"),
                             System.Globalization.DateTimeStyles.None, out fechaAbono))
                         {
-                            DateTime.TryParse(fechaRaw, System.Globalization.CultureInfo.GetCultureInfo("es-MX"),
+                            DateTime.TryParse(fechaRaw, System.Globalization.CultureInfo.InvariantCulture,
                                 System.Globalization.DateTimeStyles.None, out fechaAbono);
                         }
 

@@ -61,11 +61,11 @@ namespace Punto_de_Venta.Datos
                         }
                     }
 
-                    // Dates are tried with invariant culture first, then es-MX. If both fail, the
+                    // Dates are tried with es-MX first, then invariant culture. If both fail, the
                     // sale keeps DateTime.MinValue.
-                    if (!DateTime.TryParse(fechaTexto, CultureInfo.InvariantCulture, DateTimeStyles.None, out var fechaHora))
+                    if (!DateTime.TryParse(fechaTexto, CultureInfo.GetCultureInfo("es-MX"), DateTimeStyles.None, out var fechaHora))
                     {
-                        DateTime.TryParse(fechaTexto, CultureInfo.GetCultureInfo("es-MX"), DateTimeStyles.None, out fechaHora);
+                        DateTime.TryParse(fechaTexto, CultureInfo.InvariantCulture, DateTimeStyles.None, out fechaHora);
                     }
 
                     ventasById[id] = new Venta
@@ -175,9 +175,9 @@ namespace Punto_de_Venta.Datos
                     var fechaTexto = reader.GetString(1);
                     var estado = reader.GetString(5);
 
-                    if (!DateTime.TryParse(fechaTexto, CultureInfo.InvariantCulture, DateTimeStyles.None, out var fechaHora))
+                    if (!DateTime.TryParse(fechaTexto, CultureInfo.GetCultureInfo("es-MX"), DateTimeStyles.None, out var fechaHora))
                     {
-                        DateTime.TryParse(fechaTexto, CultureInfo.GetCultureInfo("es-MX"), DateTimeStyles.None, out fechaHora);
+                        DateTime.TryParse(fechaTexto, CultureInfo.InvariantCulture, DateTimeStyles.None, out fechaHora);
                     }
 
                     // Open sales bypass the date test only when incluirAbiertas is set, and the

@@ -48,9 +48,9 @@ namespace Punto_de_Venta.Datos
                 decimal totalItems = Convert.ToDecimal(r.GetDouble(4));
                 string json = r.GetString(5);
 
-                // Falls back to es-MX; if both parses fail, fecha stays DateTime.MinValue.
-                if (!DateTime.TryParse(fechaTxt, CultureInfo.InvariantCulture, DateTimeStyles.None, out var fecha))
-                    DateTime.TryParse(fechaTxt, CultureInfo.GetCultureInfo("es-MX"), DateTimeStyles.None, out fecha);
+                // Falls back to invariant culture; if both parses fail, fecha stays DateTime.MinValue.
+                if (!DateTime.TryParse(fechaTxt, CultureInfo.GetCultureInfo("es-MX"), DateTimeStyles.None, out var fecha))
+                    DateTime.TryParse(fechaTxt, CultureInfo.InvariantCulture, DateTimeStyles.None, out fecha);
 
                 List<ItemCarrito>? items = null;
                 // Unreadable cart JSON yields an empty item list rather than failing the load.
