@@ -34,6 +34,16 @@ public class GraficasDatosTests : BaseDatosTemporal
         Assert.Equal(new[] { turno.Id }, cortes.Select(c => c.Id));
         Assert.Equal(2, CorteCajaDB.LoadPorRangoFechas(Hoy.AddDays(-31), Hoy).Count);
 
+        // A shift stored by an older version with a day-first date keeps its day.
+        using (var conn = DatabaseHelper.GetConnection())
+        using (var cmd = conn.CreateCommand())
+        {
+            cmd.CommandText = "INSERT INTO CortesCaja (Id, FechaHora, FondoInicial) VALUES (50, '05/03/2024 10:00:00', 0)";
+            cmd.ExecuteNonQuery();
+        }
+        var marzo5 = new DateTime(2024, 3, 5);
+        Assert.Equal(marzo5.AddHours(10), CorteCajaDB.LoadPorRangoFechas(marzo5, marzo5).Single(c => c.Id == 50).FechaHora);
+
         var movimientos = MovimientoCajaDB.LoadPorRangoFechas(Hoy, Hoy);
         Assert.Equal(new[] { "Fondo", "Salida" }, movimientos.Select(m => m.Tipo));
         Assert.Empty(MovimientoCajaDB.LoadPorRangoFechas(Hoy.AddDays(-5), Hoy.AddDays(-1)));

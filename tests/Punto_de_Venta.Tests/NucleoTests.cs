@@ -179,6 +179,10 @@ public class NucleoTests : BaseDatosTemporal
         Assert.True(BasculaService.IntentarExtraerUltimaTramaCompletaValida("basura" + "\r\n" + trama, true, null, out var peso));
         Assert.Equal(esperado, peso);
         Assert.False(BasculaService.IntentarExtraerUltimaTramaCompletaValida("ST,GS,+ 1.2", false, null, out _));
+        // A negative reading after taring is no weight, and "GS" (gross) is no gram sign.
+        Assert.False(BasculaService.IntentarExtraerUltimaTramaCompletaValida("ST,GS,-  1.250kg\r\n", false, null, out _));
+        Assert.True(BasculaService.IntentarExtraerUltimaTramaCompletaValida("ST,GS,+  2.000lb\r\n", false, null, out var libras));
+        Assert.Equal(0.907m, libras);
     }
 
     [Fact]
