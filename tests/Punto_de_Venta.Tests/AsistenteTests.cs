@@ -12,7 +12,7 @@ public class AsistenteTests : BaseDatosTemporal
     public void CadaArgumentoDeclaradoLoLeeElEjecutor()
     {
         var servicios = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "src", "Servicios"));
-        var ejecutor = File.ReadAllText(Path.Combine(servicios, "AsistenteHerramientasPOS.4.cs")) + File.ReadAllText(Path.Combine(servicios, "AsistenteHerramientasPOS.2.cs"));
+        var ejecutor = File.ReadAllText(Path.Combine(servicios, "AsistenteHerramientasPOS.Ejecutor.cs")) + File.ReadAllText(Path.Combine(servicios, "AsistenteHerramientasPOS.Auxiliares.cs"));
         // Names the executor reads: Extraer*(args, "x"), TienePropiedad(args, "x"), TryGetProperty("x"),
         // ResolverProductoPromocion(args, "id", "busqueda", ...).
         var leidos = new HashSet<string>(Regex.Matches(ejecutor, @"(?:\(\s*(?:args|item)\s*,\s*|TryGetProperty\(|ResolverProductoPromocion\(args,\s*""\w+"",\s*)""(\w+)""")

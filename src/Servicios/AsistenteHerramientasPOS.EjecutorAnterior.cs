@@ -1,7 +1,7 @@
 // Moved aside, out of the build: the assistant's tool executor as written against another
 // version's types (Database.Instance, Herramienta, PromocionLocal, TurnoCaja, NotaLibreta,
 // AsistenteWebScraper, Vistas.Modales.ConfirmacionAsistenteModal). This version runs the executor
-// in AsistenteHerramientasPOS.4.cs, on its own Datos classes. See README.
+// in AsistenteHerramientasPOS.Ejecutor.cs, on its own Datos classes. See README.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
