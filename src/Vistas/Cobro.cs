@@ -28,7 +28,7 @@ public partial class Cobro : UserControl, ILimpiarSeleccion, IManejadorEscape, I
             return;
         }
         decimal total = ObtenerTotalNetoVenta();
-        decimal subtotal = Cart.Sum((ItemCarrito item) => item.Subtotal);
+        decimal subtotal = Cart.Sum(item => item.Subtotal);
         // Spreads the gap between the net total and the cart subtotal over every line. Example:
         // subtotal 200 and total 180 give a factor of 0.9, so a 50.00 price is stored as 45.00.
         // Each line is rounded on its own, so the stored lines need not add up exactly to Total.
@@ -36,7 +36,7 @@ public partial class Cobro : UserControl, ILimpiarSeleccion, IManejadorEscape, I
         try
         {
             List<Deudor> debtors = PrestamoDB.Load();
-            string cartSummary = string.Join(", ", Cart.Select((ItemCarrito i) => $"{i.Nombre} x{i.Cantidad:0.###}"));
+            string cartSummary = string.Join(", ", Cart.Select(i => $"{i.Nombre} x{i.Cantidad:0.###}"));
             // Picks the newest record with this name, matched without regard to case, that still
             // owes money. The new credit is added to that open account.
             Deudor debtor = (from d in debtors
@@ -106,7 +106,7 @@ public partial class Cobro : UserControl, ILimpiarSeleccion, IManejadorEscape, I
                 PagoCon = 0m,
                 Cambio = 0m,
                 Estado = "Fiado",
-                Productos = Cart.Select((ItemCarrito item) =>
+                Productos = Cart.Select(item =>
                     {
                         decimal precio = Math.Round(item.Precio * factor, 2);
                         return new DetalleVenta
@@ -127,10 +127,10 @@ public partial class Cobro : UserControl, ILimpiarSeleccion, IManejadorEscape, I
             };
             // Stock in the in-memory catalog is lowered only after this save returns. If it
             // throws, the catch reloads the catalog from the database.
-            VentaDB.RegistrarFiadoConStock(sale, Array.Empty<Producto>(), new Deudor[1] { targetDebtor });
+            VentaDB.RegistrarFiadoConStock(sale, Array.Empty<Producto>(), new[] { targetDebtor });
             foreach (ItemCarrito cartItem in Cart)
             {
-                Producto product = _catalog.FirstOrDefault((Producto p) => p.Id == cartItem.ProductoId);
+                Producto product = _catalog.FirstOrDefault(p => p.Id == cartItem.ProductoId);
                 if (product != null)
                 {
                     product.Stock = Math.Max(0m, product.Stock - cartItem.Cantidad);
@@ -145,8 +145,8 @@ public partial class Cobro : UserControl, ILimpiarSeleccion, IManejadorEscape, I
             _saleNumber = VentaDB.ObtenerSiguienteId();
             RefreshSummary();
             CreditOverlay.Visibility = Visibility.Collapsed;
-            ((Grid)FindName("PaymentOverlay")).Visibility = Visibility.Collapsed;
-            ((TextBox)FindName("SearchBox")).Clear();
+            PaymentOverlay.Visibility = Visibility.Collapsed;
+            SearchBox.Clear();
             ShowPurchaseFeedback(success: true, $"Fiado registrado a '{debtorName}' por {total.ToString("C2", CultureInfo.GetCultureInfo("es-MX"))}.");
             ToastNotification.Show($"Fiado a {debtorName} registrado ({total.ToString("C2", CultureInfo.GetCultureInfo("es-MX"))})", ToastType.Success);
             FocusSearch();
@@ -167,7 +167,7 @@ public partial class Cobro : UserControl, ILimpiarSeleccion, IManejadorEscape, I
 
     private void OpenCashMovement()
     {
-        ((Popup)FindName("SuggestionsPopup")).IsOpen = false;
+        SuggestionsPopup.IsOpen = false;
         MovementAmountBox.Clear();
         MovementConceptBox.Clear();
         MovementValidationMessage.Text = string.Empty;
@@ -351,11 +351,11 @@ public partial class Cobro : UserControl, ILimpiarSeleccion, IManejadorEscape, I
         CargarPromocionesDesdeDb();
         CargarVentasEnEsperaDesdeDb();
         RefreshSummary();
-        ((Popup)FindName("SuggestionsPopup")).IsOpen = false;
-        ((Grid)FindName("PaymentOverlay")).Visibility = Visibility.Visible;
-        ((TextBlock)FindName("PaymentMessage")).Text = string.Empty;
-        ((TextBlock)FindName("ChangeText")).Text = 0m.ToString("C2", CultureInfo.GetCultureInfo("es-MX"));
-        ((Button)FindName("FinalizeButton")).IsEnabled = false;
+        SuggestionsPopup.IsOpen = false;
+        PaymentOverlay.Visibility = Visibility.Visible;
+        PaymentMessage.Text = string.Empty;
+        ChangeText.Text = 0m.ToString("C2", CultureInfo.GetCultureInfo("es-MX"));
+        FinalizeButton.IsEnabled = false;
         
         // Setting IsChecked to true on a button that is already checked raises no Checked event,
         // so the handler is called directly to reset the panel every time the overlay opens.
@@ -364,9 +364,9 @@ public partial class Cobro : UserControl, ILimpiarSeleccion, IManejadorEscape, I
         
         // Deferred so the cash box takes focus after the overlay is laid out. It is skipped if the
         // overlay was closed or the method was changed meanwhile.
-        base.Dispatcher.BeginInvoke(new Action(delegate
+        Dispatcher.BeginInvoke(new Action(delegate
         {
-            if (((Grid)FindName("PaymentOverlay")).Visibility == Visibility.Visible && RbEfectivo.IsChecked == true)
+            if (PaymentOverlay.Visibility == Visibility.Visible && RbEfectivo.IsChecked == true)
             {
                 CashReceivedBox.Focus();
             }
@@ -396,7 +396,7 @@ public partial class Cobro : UserControl, ILimpiarSeleccion, IManejadorEscape, I
         }
         CultureInfo cultureInfo = CultureInfo.GetCultureInfo("es-MX");
         decimal total = Math.Round(ObtenerTotalNetoVenta(), 2);
-        decimal subtotal = Cart.Sum((ItemCarrito item) => item.Subtotal);
+        decimal subtotal = Cart.Sum(item => item.Subtotal);
         decimal factor = ((subtotal > 0m) ? (total / subtotal) : 1m);
         decimal amountReceived = 0m;
         decimal pEfectivo = 0m;
@@ -415,7 +415,7 @@ public partial class Cobro : UserControl, ILimpiarSeleccion, IManejadorEscape, I
             
             if (pEfectivo < 0 || pTarjeta < 0 || pTransferencia < 0)
             {
-                ((TextBlock)FindName("PaymentMessage")).Text = "Los montos de pago no pueden ser negativos.";
+                PaymentMessage.Text = "Los montos de pago no pueden ser negativos.";
                 ToastNotification.Show("No se permiten montos negativos en pago mixto", ToastType.Warning);
                 return;
             }
@@ -440,7 +440,7 @@ public partial class Cobro : UserControl, ILimpiarSeleccion, IManejadorEscape, I
         // The cart is checked again because it may have been emptied while the overlay was open.
         if (amountReceived < total || Cart.Count == 0)
         {
-            ((TextBlock)FindName("PaymentMessage")).Text = "El dinero recibido no cubre el total.";
+            PaymentMessage.Text = "El dinero recibido no cubre el total.";
             ToastNotification.Show("El dinero recibido no cubre el total", ToastType.Warning);
             return;
         }
@@ -451,7 +451,7 @@ public partial class Cobro : UserControl, ILimpiarSeleccion, IManejadorEscape, I
         decimal change = Math.Max(0m, amountReceived - total);
         if (change > pEfectivo)
         {
-            ((TextBlock)FindName("PaymentMessage")).Text = "No puedes dar cambio de pagos con tarjeta o transferencia.";
+            PaymentMessage.Text = "No puedes dar cambio de pagos con tarjeta o transferencia.";
             ToastNotification.Show("El cambio supera el efectivo recibido", ToastType.Warning);
             return;
         }
@@ -472,7 +472,7 @@ public partial class Cobro : UserControl, ILimpiarSeleccion, IManejadorEscape, I
                 PagoEfectivo = pEfectivo,
                 PagoTarjeta = pTarjeta,
                 PagoTransferencia = pTransferencia,
-                Productos = Cart.Select((ItemCarrito item) =>
+                Productos = Cart.Select(item =>
                 {
                     decimal precio = Math.Round(item.Precio * factor, 2);
                     return new DetalleVenta
@@ -499,7 +499,7 @@ public partial class Cobro : UserControl, ILimpiarSeleccion, IManejadorEscape, I
             int id = sale.Id;
             foreach (ItemCarrito cartItem in Cart)
             {
-                Producto product = _catalog.FirstOrDefault((Producto p) => p.Id == cartItem.ProductoId);
+                Producto product = _catalog.FirstOrDefault(p => p.Id == cartItem.ProductoId);
                 if (product != null)
                 {
                     product.Stock = Math.Max(0m, product.Stock - cartItem.Cantidad);
@@ -509,8 +509,8 @@ public partial class Cobro : UserControl, ILimpiarSeleccion, IManejadorEscape, I
             LimpiarEventosCarrito();
             _saleNumber = VentaDB.ObtenerSiguienteId();
             RefreshSummary();
-            ((Grid)FindName("PaymentOverlay")).Visibility = Visibility.Collapsed;
-            ((TextBox)FindName("SearchBox")).Clear();
+            PaymentOverlay.Visibility = Visibility.Collapsed;
+            SearchBox.Clear();
             ShowPurchaseFeedback(success: true, "Venta liquidada (" + paymentMethod + ").");
             ToastNotification.Show($"Venta #{id} finalizada exitosamente ({paymentMethod})", ToastType.Success);
             FocusSearch();
@@ -584,16 +584,16 @@ public partial class Cobro : UserControl, ILimpiarSeleccion, IManejadorEscape, I
             });
             return;
         }
-        catch (OverflowException ex2)
+        catch (OverflowException ex)
         {
-            PosLogger.Error("Cobro.FinalizePaymentAsync.Overflow", ex2);
-            ((TextBlock)FindName("PaymentMessage")).Text = "No se puede asignar un folio nuevo a la venta.";
+            PosLogger.Error("Cobro.FinalizePaymentAsync.Overflow", ex);
+            PaymentMessage.Text = "No se puede asignar un folio nuevo a la venta.";
             ToastNotification.Show("No se puede asignar folio a la venta", ToastType.Error);
             return;
         }
-        catch (Exception ex3)
+        catch (Exception ex)
         {
-            PosLogger.Error("Cobro.FinalizePaymentAsync", ex3);
+            PosLogger.Error("Cobro.FinalizePaymentAsync", ex);
             try
             {
                 // Reload errors are swallowed so the original database error is still shown.
@@ -602,8 +602,8 @@ public partial class Cobro : UserControl, ILimpiarSeleccion, IManejadorEscape, I
             catch
             {
             }
-            ((TextBlock)FindName("PaymentMessage")).Text = "Error critico en BD: " + ex3.Message;
-            ToastNotification.Show("Error critico al guardar venta en base de datos: " + ex3.Message, ToastType.Error);
+            PaymentMessage.Text = "Error critico en BD: " + ex.Message;
+            ToastNotification.Show("Error critico al guardar venta en base de datos: " + ex.Message, ToastType.Error);
             return;
         }
         finally

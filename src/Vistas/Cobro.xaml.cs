@@ -90,7 +90,7 @@ namespace Punto_de_Venta.Vistas
             // Formatted with en-US, not the control's es-MX language, to show a fixed "AM"/"PM"
             // suffix, e.g. 14:05 shows as "2:05 PM". The direct cast throws if ClockText is not
             // found.
-            _clockTimer.Tick += (_, _) => ((TextBlock)FindName("ClockText")).Text =
+            _clockTimer.Tick += (_, _) => ClockText.Text =
     DateTime.Now.ToString("h:mm tt", CultureInfo.GetCultureInfo("en-US"));
             _clockTimer.Start();
 
@@ -518,16 +518,15 @@ namespace Punto_de_Venta.Vistas
             try
             {
                 // 1. Identificar item a pesar (seleccionado en grilla o el último del carrito)
-                var grid = (DataGrid)FindName("CartGrid");
                 // Item choice order: the selected grid row, then the last cart item, then a
                 // catalogue product whose code or name matches the search text exactly, ignoring
                 // case.
-                _itemEnPesaje = grid.SelectedItem as ItemCarrito ?? Cart.LastOrDefault();
+                _itemEnPesaje = CartGrid.SelectedItem as ItemCarrito ?? Cart.LastOrDefault();
 
                 if (_itemEnPesaje is null)
                 {
                     // Intentar buscar el producto por código o nombre escrito en el buscador
-                    string codigoBuscado = ((TextBox)FindName("SearchBox")).Text.Trim();
+                    string codigoBuscado = SearchBox.Text.Trim();
                     if (!string.IsNullOrEmpty(codigoBuscado))
                     {
                         var p = _catalog.FirstOrDefault(prod =>
