@@ -86,7 +86,6 @@ namespace Punto_de_Venta.Paginas
         /// </summary>
         private void linea_totales_prod(string nombre)
         {
-            var lst_ventas = new List<decimal>();
             // Quantities are collected but never plotted; only the sale subtotals become the line.
             var lst_cantidad_vendida = new List<decimal>();
 
@@ -94,7 +93,6 @@ namespace Punto_de_Venta.Paginas
             {
                 if (!Labels.Contains(venta.Dia))
                     Labels.Add(venta.Dia);
-                lst_ventas.Add(venta.Subtotal_Venta);
                 lst_cantidad_vendida.Add(venta.Cantidad_Vendida);
             }
 
