@@ -17,11 +17,6 @@ namespace Punto_de_Venta
     public class AppConfig
     {
         private static AppConfig _cachedConfig;
-        /// <summary>
-        /// Legacy hex SHA-256 form. The first successful match against it is upgraded to PBKDF2 in
-        /// ValidarPin.
-        /// </summary>
-        private const string DefaultPinLegacySha256 = "03ac674216f3e15c761ee1a5e255f067953623c8b388b4459e13f978d7c846f4";
         private const string Pbkdf2Prefix = "PBKDF2$";
         private const int Pbkdf2Iterations = 100000;
 
@@ -89,9 +84,9 @@ namespace Punto_de_Venta
         public string GeminiProxyUrl { get; set; } = string.Empty;
         public List<ProductoRapidoConfig> ProductosRapidos { get; set; } = new List<ProductoRapidoConfig>();
         /// <summary>
-        /// A new config accepts the default PIN until EstablecerNuevoPin replaces it.
+        /// A new config has no PIN and accepts none until EstablecerNuevoPin sets one.
         /// </summary>
-        public string PinAdminHash { get; set; } = DefaultPinLegacySha256;
+        public string PinAdminHash { get; set; } = string.Empty;
 
         /// <summary>
         /// Returns empty when no key is stored or when decoding or decryption fails.
@@ -264,8 +259,12 @@ namespace Punto_de_Venta
                 return false;
             }
 
-            // A blank stored hash falls back to the legacy default.
-            string hashGuardado = string.IsNullOrWhiteSpace(PinAdminHash) ? DefaultPinLegacySha256 : PinAdminHash.Trim();
+            // A blank stored hash means no PIN has been set, so nothing matches it.
+            if (string.IsNullOrWhiteSpace(PinAdminHash))
+            {
+                return false;
+            }
+            string hashGuardado = PinAdminHash.Trim();
             if (hashGuardado.StartsWith(Pbkdf2Prefix, StringComparison.Ordinal))
             {
                 return VerificarPinPbkdf2(pinIngresado, hashGuardado);

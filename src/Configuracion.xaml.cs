@@ -1401,7 +1401,15 @@ namespace Punto_de_Venta
                     _config.DireccionNegocio = BusinessAddressBox.Text.Trim();
                     _config.MensajePie = FooterMessageBox.Text.Trim();
                     _config.ColorAcentoHex = _selectedColorHex;
-                    _config.SolicitarPinAdmin = RequirePinCheckBox.IsChecked == true;
+                    // The PIN is asked only once one is stored or typed here. With none, every
+                    // screen but Cobro would stay locked, so the save stops and asks for one.
+                    _config.SolicitarPinAdmin = RequirePinCheckBox.IsChecked == true && (!string.IsNullOrWhiteSpace(_config.PinAdminHash) || NewPinBox.Password.Trim().Length >= 4);
+                    if (RequirePinCheckBox.IsChecked == true && !_config.SolicitarPinAdmin)
+                    {
+                        ToastNotification.Show("Escribe un PIN de al menos 4 digitos para poder solicitarlo", ToastType.Warning);
+                        NewPinBox.Focus();
+                        return;
+                    }
                 }
 
                 bool darkModeRequested = DarkModeCheckBox?.IsChecked == true;

@@ -235,15 +235,17 @@ namespace Punto_de_Venta
 
         private void btn_guardar(object sender, RoutedEventArgs e)
         {
-            // Wholesale price and pieces are not checked here. limpiar resets them to "0" so they
-            // normally hold a number.
+            // limpiar resets wholesale price and pieces to "0", but the user may clear them too.
             if (
+                LocaleCombo.SelectedValue == null ||
                 tb_codigo.Text.Equals("") ||
                 tb_nombre.Text.Equals("") ||
                 tb_descripcion.Text.Equals("") ||
                 tb_stock.Text.Equals("") ||
                 tb_p_venta.Text.Equals("") ||
-                tb_p_compra.Text.Equals(""))
+                tb_p_compra.Text.Equals("") ||
+                tb_prec_mayoreo.Text.Equals("") ||
+                tb_pzas_mayoreo.Text.Equals(""))
             {
                 var customMsg = new MessageBoxCustom("Necesario llenar todos los campos", MessageType.Warning, MessageButtons.Ok);
                 customMsg.ShowDialog();
@@ -259,11 +261,11 @@ namespace Punto_de_Venta
                 Nombre = tb_nombre.Text.Trim(),
                 Descripcion = tb_descripcion.Text.Trim(),
                 Categoria = Convert.ToInt32(LocaleCombo.SelectedValue.ToString()),
-                Stock = Convert.ToDecimal(tb_stock.Text.Trim(), new CultureInfo("es-PE")),
-                PrecioCompra = Convert.ToDecimal(tb_p_compra.Text.Trim(), new CultureInfo("es-PE")),
-                PrecioVenta = Convert.ToDecimal(tb_p_venta.Text.Trim(), new CultureInfo("es-PE")),
+                Stock = Convert.ToDecimal(tb_stock.Text.Trim().Replace(',', '.'), new CultureInfo("es-PE")),
+                PrecioCompra = Convert.ToDecimal(tb_p_compra.Text.Trim().Replace(',', '.'), new CultureInfo("es-PE")),
+                PrecioVenta = Convert.ToDecimal(tb_p_venta.Text.Trim().Replace(',', '.'), new CultureInfo("es-PE")),
                 Mayoreo = chkbox_mayoreo.IsChecked.Value,
-                PrecioMayoreo = Convert.ToDecimal(tb_prec_mayoreo.Text.Trim()),
+                PrecioMayoreo = Convert.ToDecimal(tb_prec_mayoreo.Text.Trim().Replace(',', '.'), new CultureInfo("es-PE")),
                 PiezaMayoreo = Convert.ToInt32(tb_pzas_mayoreo.Text.Trim())
             };
 

@@ -1023,12 +1023,12 @@ namespace Punto_de_Venta
                 {
                     DocumentoRelacionado item = new DocumentoRelacionado();
                     item.IdDocumento = xmlElement.GetElementsByTagName("pago10:Pago").Item(0).ChildNodes.Item(i).Attributes["IdDocumento"].InnerText;
-                    // Folio is optional. When absent, NoFacturaRel keeps its default value. A
-                    // folio that is not a whole number, such as "A-12", makes int.Parse throw and
-                    // stops the list here.
-                    if (xmlElement.GetElementsByTagName("pago10:Pago").Item(0).ChildNodes.Item(i).Attributes["Folio"] != null)
+                    // Folio is optional. When absent, or not a whole number such as "A-12",
+                    // NoFacturaRel keeps its default value.
+                    if (xmlElement.GetElementsByTagName("pago10:Pago").Item(0).ChildNodes.Item(i).Attributes["Folio"] != null
+                        && int.TryParse(xmlElement.GetElementsByTagName("pago10:Pago").Item(0).ChildNodes.Item(i).Attributes["Folio"].InnerText, out int folio))
                     {
-                        item.NoFacturaRel = int.Parse(xmlElement.GetElementsByTagName("pago10:Pago").Item(0).ChildNodes.Item(i).Attributes["Folio"].InnerText);
+                        item.NoFacturaRel = folio;
                     }
                     item.MonedaDR = xmlElement.GetElementsByTagName("pago10:Pago").Item(0).ChildNodes.Item(i).Attributes["MonedaDR"].InnerText;
                     item.MetodoDePagoDR = xmlElement.GetElementsByTagName("pago10:Pago").Item(0).ChildNodes.Item(i).Attributes["MetodoDePagoDR"].InnerText;

@@ -78,35 +78,35 @@ namespace Punto_de_Venta.Logica
             }
         }
 
-        /// <summary>Las ventas del cajero en el dia de hoy.</summary>
-        private static List<Venta> VentasDelDia(PostgresSQLContext context, int idUsuario)
+        /// <summary>Las ventas del cajero en el dia del corte.</summary>
+        private static List<Venta> VentasDelDia(PostgresSQLContext context, int idUsuario, DateTime dia)
         {
-            DateTime hoy = DateTime.Today, manana = DateTime.Today.AddDays(1);
+            DateTime hoy = dia.Date, manana = dia.Date.AddDays(1);
             return context.Ventas.Where(v => v.IdUsuario == idUsuario && v.TipoDocumento == "Venta"
                 && v.FechaRegistro >= hoy && v.FechaRegistro < manana).ToList();
         }
 
-        public decimal ventas_usuario_corte_efectivo(int idUsuario)
+        public decimal ventas_usuario_corte_efectivo(int idUsuario, DateTime dia)
         {
             using (var context = new PostgresSQLContext())
             {
-                return VentasDelDia(context, idUsuario).Where(v => v.PagoCon != -1).Sum(v => v.TotalPagar);
+                return VentasDelDia(context, idUsuario, dia).Where(v => v.PagoCon != -1).Sum(v => v.TotalPagar);
             }
         }
 
-        public decimal ventas_usuario_corte_tarjeta(int idUsuario)
+        public decimal ventas_usuario_corte_tarjeta(int idUsuario, DateTime dia)
         {
             using (var context = new PostgresSQLContext())
             {
-                return VentasDelDia(context, idUsuario).Where(v => v.PagoCon == -1).Sum(v => v.TotalPagar);
+                return VentasDelDia(context, idUsuario, dia).Where(v => v.PagoCon == -1).Sum(v => v.TotalPagar);
             }
         }
 
-        public int ventas_usuario_corte_conteo_tarjetas(int idUsuario)
+        public int ventas_usuario_corte_conteo_tarjetas(int idUsuario, DateTime dia)
         {
             using (var context = new PostgresSQLContext())
             {
-                return VentasDelDia(context, idUsuario).Count(v => v.PagoCon == -1);
+                return VentasDelDia(context, idUsuario, dia).Count(v => v.PagoCon == -1);
             }
         }
     }

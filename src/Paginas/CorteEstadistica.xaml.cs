@@ -79,15 +79,14 @@ namespace Punto_de_Venta.Paginas
 
                     VentasCRUD ventasCRUD = new VentasCRUD();
 
-                    // The system totals are asked for by user id only; the chosen date is not
-                    // passed to these calls.
-                    decimal efectivo_total_sistema = ventasCRUD.ventas_usuario_corte_efectivo(corte.IdUsuario);
-                    decimal tarjeta_total_sistema = ventasCRUD.ventas_usuario_corte_tarjeta(corte.IdUsuario);
+                    // The system totals are those of the cut's own day.
+                    decimal efectivo_total_sistema = ventasCRUD.ventas_usuario_corte_efectivo(corte.IdUsuario, corte.FechaCorte);
+                    decimal tarjeta_total_sistema = ventasCRUD.ventas_usuario_corte_tarjeta(corte.IdUsuario, corte.FechaCorte);
                     tb_efectivo_sistema.Text = efectivo_total_sistema.ToString();
                     tb_tarjeta_sistema.Text = tarjeta_total_sistema.ToString();
                     tb_total_sistema.Text = (efectivo_total_sistema + tarjeta_total_sistema).ToString();
 
-                    cantidad_tarjeta_sistema.Text = ventasCRUD.ventas_usuario_corte_conteo_tarjetas(corte.IdUsuario).ToString();
+                    cantidad_tarjeta_sistema.Text = ventasCRUD.ventas_usuario_corte_conteo_tarjetas(corte.IdUsuario, corte.FechaCorte).ToString();
                 }
 
                 }

@@ -112,6 +112,7 @@ public class NucleoTests : BaseDatosTemporal
     public void PinAntiguoSeAceptaYSeGuardaConPbkdf2()
     {
         var config = AppConfig.Load(true);
+        Assert.Empty(config.PinAdminHash);
         config.PinAdminHash = AppConfig.CalcularSha256("2468");
 
         Assert.False(config.ValidarPin("1357"));
