@@ -81,9 +81,9 @@ namespace Punto_de_Venta.Logica
         /// <summary>Las ventas del cajero en el dia del corte.</summary>
         private static List<Venta> VentasDelDia(PostgresSQLContext context, int idUsuario, DateTime dia)
         {
-            DateTime hoy = dia.Date, manana = dia.Date.AddDays(1);
+            DateTime desde = dia.Date, hasta = dia.Date.AddDays(1);
             return context.Ventas.Where(v => v.IdUsuario == idUsuario && v.TipoDocumento == "Venta"
-                && v.FechaRegistro >= hoy && v.FechaRegistro < manana).ToList();
+                && v.FechaRegistro >= desde && v.FechaRegistro < hasta).ToList();
         }
 
         public decimal ventas_usuario_corte_efectivo(int idUsuario, DateTime dia)
